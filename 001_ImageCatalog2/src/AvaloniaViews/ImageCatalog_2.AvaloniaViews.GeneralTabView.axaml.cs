@@ -1,0 +1,25 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace ImageCatalog_2.AvaloniaViews
+{
+    public class GeneralTabView : UserControl
+    {
+        public GeneralTabView()
+        {
+            InitializeComponent(true);
+        }
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
+        [ExcludeFromCodeCoverage]
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+            {
+                AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}
