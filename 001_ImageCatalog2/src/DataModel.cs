@@ -1496,7 +1496,7 @@ namespace ImageCatalog_2
                 FilePerCartella = FilesPerFolder,
                 SuffissoCartelle = FolderSuffix,
                 CifreContatore = CounterDigits,
-                NumerazioneType = UseProgressiveNumbering ? NumerazioneType.Progressiva : NumerazioneType.File,
+                NumerazioneType = UseProgressiveNumbering ? NumerazioneType.Progressiva : NumerazioneType.Files,
                 SourcePath = SourcePath,
                 DestinationPath = DestinationPath,
                 MaxThreads = ThreadsCount,

@@ -141,9 +141,9 @@ namespace DalveRio
                 if (counter == (cartellaCounter * filesPerCartella) + 1)
                 {
                     cartellaCounter++;
-                    // Bloks names a folder after the last index it can hold, e.g. n = 50 gives 50,
+                    // Files names a folder after the last index it can hold, e.g. n = 50 gives 50,
                     // 100; otherwise it is named 1, 2.
-                    if (options.NumerationType == NumerazioneType.Bloks)
+                    if (options.NumerationType == NumerazioneType.Files)
                         newDirName = ((cartellaCounter) * filesPerCartella).ToString();
                     else
                         newDirName = cartellaCounter.ToString();

@@ -10,7 +10,7 @@ namespace Catalog.Communication.Abstractions;
 /// Client for the catalogue admin endpoints; calls share one session through cookies, so the admin
 /// login must succeed before the other admin calls.
 /// </summary>
-public interface IRaceUploadCommunicationClient
+public interface IRaceUploadCommunicationClient : IDisposable
 {
     /// <summary>
     /// Returns the raw response, so a failed login shows only in the status code or body.

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Net;
+
+namespace Catalog.Communication.Models;
+
+public sealed class UploadImageResponse
+{
+    public required HttpStatusCode StatusCode { get; init; }
+    public required string Body { get; init; }
+    public required IReadOnlyDictionary<string, IReadOnlyList<string>> Headers { get; init; }
+}
