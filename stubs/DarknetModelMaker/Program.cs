@@ -1,10 +1,13 @@
 // Stand-in for the trained ObraBex number models (detection.cfg/.weights, recognition.cfg/.weights), which
-// can't be had here. It writes real Darknet models whose weights are computed, not trained:
-// - detection (416x416 in): grey 4x4 average, 2x2 max-pool (closes the digit strokes), a logistic "paper"
-//   map, one filter per anchor (paper inside the box, none in the 2-cell ring around it), [yolo] with 1 class;
-// - recognition (140x120 in): grey 4x4 average, a logistic "ink" map, one filter per anchor and digit
-//   (ink on the DejaVu Sans glyph minus ink on the paper round it), [yolo] with the classes "0"-"9".
-// Boxes are the anchors' own sizes; which boxes and digits pass comes only from the pixels.
+// can't be had here. It writes real Darknet models whose weights are computed from geometry and from the
+// DejaVu Sans digits, not trained:
+// - detection (416x416 in): grey 4x4 average, 2x2 max-pool (closes the digit strokes), a logistic "paper" map,
+//   then per anchor a box filter (paper inside, none in the 2-cell ring round it) that also measures the
+//   paper's centre and extent for x, y, w, h; two [yolo] heads (8-px and 16-px cells) with one class;
+// - recognition (140x120 in): grey 4x4 average, a logistic "paper" map, then per anchor (digit height and
+//   width) and digit a template: ink where the glyph is, no ink round it; one [yolo] head, classes "0"-"9".
+// Which boxes and digits pass comes only from the pixels. It reads dark digits, about half the bib's
+// height, on a light bib that stands out from a darker background.
 using System.Globalization;
 using System.Text;
 using SixLabors.Fonts;
@@ -18,10 +21,7 @@ namespace DarknetModelMaker;
 public static class Program
 {
     private const float Sure = 10f;          // logit of the constant scores (objectness, the bib class)
-
-    public static bool Blur = true;
-    public static float InkLow = 0.4f, InkHigh = 0.8f, PaperHigh = 0.15f;
-    public static float DShrink = 1f, BoxWidth = 1.5f, RGain = 12f, RThreshold = 0.55f, RPaper = 1.5f, RMargin = 0.15f, DGain = 12f, DThreshold = 0.72f;
+    private const float Gain = 12f;          // logit per unit of score, either model
 
     public static void Main(string[] args) => Write(args.Length > 0 ? args[0] : "models");
 
@@ -49,7 +49,7 @@ public static class Program
                 net.Route(2);
                 net.Conv(1, 2, 2, "linear", [0f], [0.25f, 0.25f, 0.25f, 0.25f]);
             }
-            DetectionHead(net, anchors[i], DShrink * 8f / heads[i].Cell);
+            DetectionHead(net, anchors[i]);
             net.Yolo(allAnchors, Enumerable.Range(anchors.Take(i).Sum(a => a.Length), anchors[i].Length), 1);
         }
         return net;
@@ -58,11 +58,11 @@ public static class Program
     /// <summary>
     /// Per anchor of w x h cells: objectness from the paper inside the box minus the paper in the 2-cell
     /// ring round it; x and y offsets from the paper right of centre minus left (below minus above);
-    /// width and height from the paper summed along the box's rows (columns), less the grown edge.
+    /// width and height from the paper summed along the box's rows (columns).
     /// </summary>
-    private static void DetectionHead(Darknet net, (int W, int H)[] anchors, float grown)
+    private static void DetectionHead(Darknet net, (int W, int H)[] anchors)
     {
-        float gain = DGain, threshold = DThreshold;
+        const float ringWeight = 2f, threshold = 0.55f;
         int k = anchors.Max(a => Math.Max(a.W, a.H)) + 4;
         var weights = new float[anchors.Length * 6 * k * k];
         var biases = new float[anchors.Length * 6];
@@ -86,11 +86,11 @@ public static class Program
                         weights[((a * 6 + 1) * k * k) + at] = Math.Sign(dy) * 2f / w;
                         weights[((a * 6 + 3) * k * k) + at] = 1f / (w * h);
                     }
-                    weights[((a * 6 + 4) * k * k) + at] = inRows && inColumns ? gain / inside : inRing ? -gain / ring : 0f;
+                    weights[((a * 6 + 4) * k * k) + at] = inRows && inColumns ? Gain / inside : inRing ? -Gain * ringWeight / ring : 0f;
                 }
-            biases[a * 6 + 2] = -1 - grown / w;
-            biases[a * 6 + 3] = -1 - grown / h;
-            biases[a * 6 + 4] = -gain * threshold;
+            biases[a * 6 + 2] = -1;
+            biases[a * 6 + 3] = -1;
+            biases[a * 6 + 4] = -Gain * threshold;
             biases[a * 6 + 5] = Sure;
         }
         net.Conv(anchors.Length * 6, k, 1, "linear", biases, weights);
@@ -98,83 +98,68 @@ public static class Program
 
     private static Darknet Recognition()
     {
-        float gain = RGain, threshold = RThreshold, paperWeight = RPaper, margin = RMargin;
+        const float threshold = 0.8f, paperWeight = 2f, margin = 0.25f, boxWidth = 1.5f;
         var glyphs = new Glyphs();
-        float[] heights = [40, 48, 57, 68, 81, 96];                      // digit height in input px
+        float[] heights = [48, 57, 68];                                   // digit height in input px
         float[] stretches = [0.45f, 0.55f, 0.67f, 0.82f, 1f, 1.22f, 1.5f, 1.83f];
+        // Each size twice, the digit 1 px left and 1 px right of the cell centre.
         var anchors = (from h in heights from r in stretches
                        let w = glyphs.Advance * r * h / glyphs.Height
-                       where w <= 140 && h * (1 + 2 * margin) <= 120
-                       select (W: w, H: h, R: r)).ToArray();
+                       where w <= 140
+                       from shift in new[] { -1, 1 }
+                       select (W: w, H: h, R: r, Shift: shift)).ToArray();
         int k = (int)Math.Ceiling(anchors.Max(a => Math.Max(a.W, a.H * (1 + 2 * margin))) / 4) | 1;
         var net = new Darknet(140, 120);
         net.Conv(1, 4, 4, "linear", [0f], Enumerable.Repeat(1f / 48, 48).ToArray());
         net.Conv(1, 1, 1, "logistic", [-12f * 0.5f], [12f]);
-        if (Blur) net.Conv(1, 3, 1, "linear", [0f], Binomial);
         var weights = new float[anchors.Length * 15 * k * k];
         var biases = new float[anchors.Length * 15];
         for (int a = 0; a < anchors.Length; a++)
         {
-            var (w, h, r) = anchors[a];
+            var (w, h, r, shift) = anchors[a];
             float scale = h / glyphs.Height;
+            biases[a * 15] = MathF.Log((2f + shift) / (2f - shift));
             biases[a * 15 + 4] = Sure;
             for (int d = 0; d < 10; d++)
             {
                 // The digit's ink per input pixel round the kernel centre, then per 4x4 cell with the digit
-                // shifted by 0-3 px (where it may sit within a cell): the mean of those is the template,
-                // and the mean score of those (through the same logistic) the score of a perfect match.
+                // moved by -1 to 1 px: the mean of those is the template's ink, and their mean score
+                // (through the same logistic) the score of a perfect match, which the template is scaled to.
                 int n = k * 4 + 4;
                 var pixels = new float[n, n];
                 for (int y = 0; y < n; y++)
                     for (int x = 0; x < n; x++)
-                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f) / (scale * r), (y + 0.5f - n / 2f) / scale);
-                var shifted = new float[16][];
+                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f - shift) / (scale * r), (y + 0.5f - n / 2f) / scale);
+                var moved = new float[9][];
                 var expected = new float[k * k];
-                var inFrame = new float[k * k];
+                var inBox = new float[k * k];
                 for (int i = 0; i < k * k; i++)
+                    inBox[i] = Overlap((i % k - k / 2f) * 4, w / 2) * Overlap((i / k - k / 2f) * 4, h * (0.5f + margin));
+                for (int m = 0; m < 9; m++)
                 {
-                    float left = (i % k - k / 2f) * 4, top = (i / k - k / 2f) * 4;
-                    inFrame[i] = Overlap(left, w / 2) * Overlap(top, h * (0.5f + margin));
-                }
-                for (int phase = 0; phase < 16; phase++)
-                {
-                    shifted[phase] = new float[k * k];
+                    moved[m] = new float[k * k];
                     for (int i = 0; i < k * k; i++)
                     {
                         for (int y = 0; y < 4; y++)
                             for (int x = 0; x < 4; x++)
-                                shifted[phase][i] += pixels[i / k * 4 + phase / 4 + y, i % k * 4 + phase % 4 + x] / 16;
-                        expected[i] += shifted[phase][i] / 16;
+                                moved[m][i] += pixels[i / k * 4 + 1 + m / 3 + y, i % k * 4 + 1 + m % 3 + x] / 16;
+                        expected[i] += moved[m][i] / 9;
                     }
                 }
-                float inkSum = expected.Zip(inFrame, (e, f) => e * f).Sum(), paperSum = inFrame.Sum() - inkSum;
-                var template = expected.Select((e, i) => inFrame[i] * (e / inkSum - paperWeight * (1 - e) / paperSum)).ToArray();
-                float self = shifted.Average(c => Smooth(c.Select(v => 1 / (1 + MathF.Exp(-12 * (0.9f * v - 0.45f)))).ToArray(), k).Select((v, i) => template[i] * v).Sum());
+                float inkSum = expected.Zip(inBox, (e, f) => e * f).Sum(), paperSum = inBox.Sum() - inkSum;
+                var template = expected.Select((e, i) => inBox[i] * (e / inkSum - paperWeight * (1 - e) / paperSum)).ToArray();
+                float perfect = moved.Average(c => c.Select((v, i) => template[i] / (1 + MathF.Exp(-12 * (0.9f * v - 0.45f)))).Sum());
+                // The map is paper, not ink, so the zero padding round the crop counts as ink.
                 int channel = a * 15 + 5 + d;
-                if (Environment.GetEnvironmentVariable("DNM_DEBUG") != null && d < 2) Console.WriteLine($"a{a} d{d} self {self} k {k}");
                 for (int i = 0; i < k * k; i++)
-                    weights[channel * k * k + i] = -gain * template[i] / self;
-                biases[channel] = gain * ((1 - paperWeight) / self - threshold);
+                    weights[channel * k * k + i] = -Gain * template[i] / perfect;
+                biases[channel] = Gain * ((1 - paperWeight) / perfect - threshold);
             }
         }
         net.Conv(anchors.Length * 15, k, 1, "linear", biases, weights);
-        net.Yolo(anchors.Select(a => (a.W * BoxWidth, 240f)).ToArray(), Enumerable.Range(0, anchors.Length), 10);
+        // Boxes 1.5 advances wide and twice the input high, so that overlap is only along the line of digits.
+        net.Yolo(anchors.Select(a => (a.W * boxWidth, 240f)).ToArray(), Enumerable.Range(0, anchors.Length), 10);
         return net;
-    }
-
-    private static readonly float[] Binomial = [1 / 16f, 2 / 16f, 1 / 16f, 2 / 16f, 4 / 16f, 2 / 16f, 1 / 16f, 2 / 16f, 1 / 16f];
-
-    private static float[] Smooth(float[] map, int k)
-    {
-        if (!Blur) return map;
-        var result = new float[k * k];
-        for (int y = 0; y < k; y++)
-            for (int x = 0; x < k; x++)
-                for (int j = -1; j <= 1; j++)
-                    for (int i = -1; i <= 1; i++)
-                        if (y + j >= 0 && y + j < k && x + i >= 0 && x + i < k)
-                            result[y * k + x] += Binomial[(j + 1) * 3 + i + 1] * map[(y + j) * k + x + i];
-        return result;
     }
 
     /// <summary>
