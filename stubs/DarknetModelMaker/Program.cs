@@ -157,8 +157,9 @@ public static class Program
             }
         }
         net.Conv(anchors.Length * 15, k, 1, "linear", biases, weights);
-        // Boxes 1.5 advances wide and twice the input high, so that overlap is only along the line of digits.
-        net.Yolo(anchors.Select(a => (a.W * boxWidth, 240f)).ToArray(), Enumerable.Range(0, anchors.Length), 10);
+        // Box widths grow with the root of the advance, so a narrow and a wide match of one digit still
+        // overlap; boxes twice the input high, so that overlap is only along the line of digits.
+        net.Yolo(anchors.Select(a => (boxWidth * MathF.Sqrt(a.W * 35), 240f)).ToArray(), Enumerable.Range(0, anchors.Length), 10);
         return net;
     }
 
