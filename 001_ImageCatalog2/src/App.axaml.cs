@@ -4,7 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data.Core;
 using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
-using ImageCatalog_2.WpfViews;
+using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -30,20 +30,19 @@ public partial class App : Application
             // More info: https://docs.avaloniaui.net/docs/guides/development-guides/data-validation#manage-validationplugins
             DisableAvaloniaDataAnnotationValidation();
 
-            // Read once at startup and handed to the view model's constructor, so a changed
-            // setting takes effect only after a restart.
-            var apiBaseUrl = GetAppSetting("StorageApiBaseUrl");
-
-            // Nuova interfaccia AvaloniaUI 
-            desktop.MainWindow = new MainWindow
-            {
-                DataContext = new MainWindowViewModel(apiBaseUrl),
-            };
+            // Nuova interfaccia AvaloniaUI: the window sets its own DataContext (DataModel).
+            desktop.MainWindow = Program.ServiceProvider.GetRequiredService<AvaloniaMainWindow>();
         }
 
         // Called after MainWindow is assigned so the base class sees the window in place.
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>
+    /// Reads an appSettings entry of the program's App.config; null when it is absent. Read once
+    /// at startup, so a changed setting takes effect only after a restart.
+    /// </summary>
+    public static string? GetAppSetting(string key) => System.Configuration.ConfigurationManager.AppSettings[key];
 
     private void DisableAvaloniaDataAnnotationValidation()
     {

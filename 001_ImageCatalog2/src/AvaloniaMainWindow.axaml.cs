@@ -312,12 +312,12 @@ namespace ImageCatalog_2
                 // run in parallel.
                 if (_model.IsFaceMatcherRunning)
                 {
-                    await _model.StopFaceMatcherAsync("Arresto face matcher in chiusura...", log: true);
+                    await _model.StopFaceMatcherAsync("Arresto face matcher in chiusura...");
                 }
 
                 if (_model.IsFaceEncoderRunning)
                 {
-                    await _model.StopFaceEncoderAsync("Arresto face encoder in chiusura...", log: true);
+                    await _model.StopFaceEncoderAsync("Arresto face encoder in chiusura...");
                 }
             }
             finally

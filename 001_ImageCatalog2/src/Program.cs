@@ -29,7 +29,7 @@ namespace ImageCatalog_2
         public static IServiceProvider ServiceProvider { get; private set; }
 
         public static AppBuilder BuildAvaloniaApp()
-             => AppBuilder.Configure<AvaloniaApp>()
+             => AppBuilder.Configure<App>()
                 .UsePlatformDetect()
                 .LogToTrace();
 
@@ -61,7 +61,7 @@ namespace ImageCatalog_2
         }
 
 
-        private static void ConfigureServices(ServiceCollection services)
+        internal static void ConfigureServices(ServiceCollection services)
         {
             // The empty configuration means profiles are found only by scanning the assembly that
             // holds Program.
@@ -101,7 +101,7 @@ namespace ImageCatalog_2
             // timeout.
             services.AddCatalogCommunication(options =>
             {
-                options.BaseUri = new Uri("https://www.photoportal.example/");
+                options.BaseUri = new Uri(App.GetAppSetting("StorageApiBaseUrl"));
                 options.AdminPageBasePath = "admin/pg_portal";
                 options.ReceiveFilePath = "ReceiveFile.abl";
                 options.RequestTimeout = TimeSpan.FromSeconds(30);

@@ -5,21 +5,11 @@ using Avalonia.Markup.Xaml;
 
 namespace ImageCatalog_2.AvaloniaViews
 {
-    public class AiTabView : UserControl
+    public partial class AiTabView : UserControl
     {
         public AiTabView()
         {
-            InitializeComponent(true);
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0"), ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-                return;
-            }
+            InitializeComponent();
         }
     }
 }

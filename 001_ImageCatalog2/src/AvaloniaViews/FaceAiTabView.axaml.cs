@@ -45,13 +45,13 @@ public partial class FaceAiTabView : UserControl
     {
         // Only the two output properties trigger a scroll; the name must match the view model
         // property exactly (ordinal comparison).
-        if (string.Equals(e.PropertyName, nameof(ImageCatalog_2.ViewModels.AIProcessingViewModel.FaceCommandOutput),
+        if (string.Equals(e.PropertyName, nameof(DataModel.FaceCommandOutput),
                 StringComparison.Ordinal))
         {
             ScrollOutputTextBoxToEnd(nameof(FaceOutputTextBox));
         }
         else if (string.Equals(e.PropertyName,
-                     nameof(ImageCatalog_2.ViewModels.AIProcessingViewModel.FaceMatcherCommandOutput),
+                     nameof(DataModel.FaceMatcherCommandOutput),
                      StringComparison.Ordinal))
         {
             ScrollOutputTextBoxToEnd(nameof(FaceMatcherOutputTextBox));

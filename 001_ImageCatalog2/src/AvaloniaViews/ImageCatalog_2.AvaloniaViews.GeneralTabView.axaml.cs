@@ -5,21 +5,11 @@ using Avalonia.Markup.Xaml;
 
 namespace ImageCatalog_2.AvaloniaViews
 {
-    public class GeneralTabView : UserControl
+    public partial class GeneralTabView : UserControl
     {
         public GeneralTabView()
         {
-            InitializeComponent(true);
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
+            InitializeComponent();
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ObraBex.Core.Models;
 using Catalog.Communication.Models;
 using Catalog.Communication.Abstractions;
 using Microsoft.Extensions.Logging;

@@ -63,9 +63,9 @@ public class AiExtractionService : IAiExtractionService
                 UseGpu: request.UseGpu);
 
             await onProgress(new AiExtractionProgressUpdate(
-                Total: 0,
-                Processed: 0,
-                Percent: 100,
+                TotalFiles: 0,
+                ProcessedFiles: 0,
+                PercentComplete: 100,
                 AverageImagesPerSecond: 0,
                 WorkloadLevel: workloadLevel,
                 WorkerCount: workerCount,

@@ -1,0 +1,5 @@
+namespace ImageCatalog_2.Services;
+
+public interface ITestService
+{
+}
