@@ -12,7 +12,7 @@ namespace ImageCatalog_2;
 internal static class CommandLineOperationRunner
 {
     /// <summary>
-    /// Any of these flags, or an inline --operation= or --config= form, marks the launch as
+    /// Any of these flags (help included, so usage prints without a window), or an inline --operation= or --config= form, marks the launch as
     /// headless. The inline --op=, --models= and other forms are parsed later but do not trigger
     /// headless mode on their own.
     /// </summary>
@@ -22,7 +22,10 @@ internal static class CommandLineOperationRunner
         "--op",
         "--config",
         "--headless",
-        "--cli"
+        "--cli",
+        "--help",
+        "-h",
+        "/?"
     };
 
     public static bool IsHeadlessRequest(string[] args)
