@@ -2143,8 +2143,9 @@ namespace ImageCatalog_2
         }
 
         /// <summary>
-        /// Unlike the encoder stop, this disposes the process even when it is the tracked one, and
-        /// searches for untracked instances only if a matcher was started in this session.
+        /// Like the encoder stop, a found process is disposed here and the tracked one stays with
+        /// RunFaceMatcherAsync; untracked instances are searched only if a matcher was started in
+        /// this session.
         /// </summary>
         public async Task StopFaceMatcherAsync(string reason, bool waitForExit = true)
         {
@@ -2171,7 +2172,7 @@ namespace ImageCatalog_2
                 return;
             }
 
-            using (process)
+            using (process == trackedProcess ? null : process)
             {
                 var gracefulStopRequested = TryRequestFaceMatcherStop(process);
                 var exited = !IsProcessAlive(process);
@@ -2806,13 +2807,15 @@ namespace ImageCatalog_2
         }
 
         /// <summary>
-        /// Both branches clear the field; the process object is disposed by its owner, not here.
+        /// Both branches clear the field; the process object is disposed by its owner, not here,
+        /// and may already be disposed (the run's using ends before its finally), so it is only
+        /// read through IsProcessAlive.
         /// </summary>
         private void ClearTrackedFaceEncoderProcess()
         {
             lock (_faceEncoderProcessLock)
             {
-                if (_faceEncoderProcess is not null && _faceEncoderProcess.HasExited)
+                if (_faceEncoderProcess is not null && !IsProcessAlive(_faceEncoderProcess))
                 {
                     _faceEncoderProcess = null;
                 }
@@ -2827,7 +2830,7 @@ namespace ImageCatalog_2
         {
             lock (_faceMatcherProcessLock)
             {
-                if (_faceMatcherProcess is not null && _faceMatcherProcess.HasExited)
+                if (_faceMatcherProcess is not null && !IsProcessAlive(_faceMatcherProcess))
                 {
                     _faceMatcherProcess = null;
                 }
@@ -3498,9 +3501,9 @@ namespace ImageCatalog_2
 
         private static string BuildScpCommand(FaceUploadRequest request, string remoteFilePath)
         {
-            var destinationPath = $"{request.UserName}@{request.ServerAddress}:{QuoteScpRemotePath(remoteFilePath)}";
-            // Outer single quotes protect the arguments from PowerShell; the remote path is quoted
-            // again for the remote shell.
+            var destinationPath = $"{request.UserName}@{request.ServerAddress}:{remoteFilePath}";
+            // Outer single quotes protect the arguments from PowerShell; the remote path is not
+            // quoted again, as OpenSSH 9's scp (SFTP mode) takes it literally, with no remote shell.
             return $"scp -P {request.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)} {QuotePowerShellString(request.LocalPath)} {QuotePowerShellString(destinationPath)}";
         }
 
@@ -3509,13 +3512,6 @@ namespace ImageCatalog_2
         /// </summary>
         private static string QuotePowerShellString(string value)
             => $"'{(value ?? string.Empty).Replace("'", "''", StringComparison.Ordinal)}'";
-
-        /// <summary>
-        /// POSIX shell form: close the quote, add an escaped quote, reopen, e.g. O'Brien becomes
-        /// 'O'\''Brien'.
-        /// </summary>
-        private static string QuoteScpRemotePath(string value)
-            => $"'{(value ?? string.Empty).Replace("'", "'\\''", StringComparison.Ordinal)}'";
 
         /// <summary>
         /// Takes the leaf folder name, turns runs of whitespace or invalid characters into a single
@@ -3903,7 +3899,7 @@ namespace ImageCatalog_2
             }
         }
 
-        private static async Task<List<ParsedFaceMatcherRow>> ParseFaceMatcherCsvAsync(string csvPath, string logPath)
+        internal static async Task<List<ParsedFaceMatcherRow>> ParseFaceMatcherCsvAsync(string csvPath, string logPath)
         {
             var parsedRows = new List<ParsedFaceMatcherRow>();
             if (!File.Exists(csvPath))
@@ -4229,7 +4225,7 @@ namespace ImageCatalog_2
             set { _appVersion = value; NotifyPropertyChanged(nameof(AppVersion)); }
         }
 
-        private sealed record ParsedFaceMatcherRow(
+        internal sealed record ParsedFaceMatcherRow(
             string PhotoId,
             double? Score,
             string RawRow,
