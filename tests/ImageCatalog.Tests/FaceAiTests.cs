@@ -163,6 +163,37 @@ public class FaceAiTests
     }
 
     [Fact]
+    public async Task Upload_CopiesTheEncodingsToBothFoldersOverSsh()
+    {
+        // Needs pwsh on PATH, an SSH server on 127.0.0.1:22 and this user's key authorised for
+        // FACE_SSH_USER (.ci/run sets them up); without FACE_SSH_USER there is nothing to run.
+        var user = Environment.GetEnvironmentVariable("FACE_SSH_USER");
+        if (string.IsNullOrEmpty(user)) return;
+        var model = BuildModel();
+        Directory.CreateDirectory(Output);
+        var encodings = Path.Combine(Output, "face_encodings_20260101_000000_Gara_10K.pkl");
+        File.WriteAllText(encodings, "encodings");
+        var remote = (string folder) => Path.Combine(_root, folder, "2026", "03.Gara 10K", "giorno1");
+        Directory.CreateDirectory(remote("a"));
+        Directory.CreateDirectory(remote("b"));
+        System.Diagnostics.Process.Start("chmod", ["-R", "a+rwx", _root]).WaitForExit();
+        model.FaceSshUsername = user;
+        model.FaceSshAddress = "127.0.0.1";
+        model.FaceSshPort = "22";
+        model.FaceSshPathA = Path.Combine(_root, "a");
+        model.FaceSshPathB = Path.Combine(_root, "b");
+        model.FaceUploadPath = "2026/03.Gara 10K/giorno1";
+        model.FaceUploadDryRun = false;
+
+        model.UploadFaceEncoderOutputCommand.Execute(null);
+        await WaitUntil(() => model.UploadFaceEncoderOutputCommand.CanExecute(null));
+
+        Assert.Equal("Upload completato.", model.FaceStatusMessage);
+        Assert.Equal("encodings", File.ReadAllText(Path.Combine(remote("a"), Path.GetFileName(encodings))));
+        Assert.Equal("encodings", File.ReadAllText(Path.Combine(remote("b"), Path.GetFileName(encodings))));
+    }
+
+    [Fact]
     public async Task MatcherCsv_WithOrWithoutHeader_TakesScoreFromCellOrLog()
     {
         var csv = Path.Combine(_root, "result.csv");
