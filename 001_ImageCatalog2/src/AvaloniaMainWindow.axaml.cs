@@ -234,12 +234,22 @@ namespace ImageCatalog_2
                 }
             };
 
-            _model.SelectColorRequested += (_, _) =>
+            _model.SelectColorRequested += async (_, _) =>
             {
+                var chosen = await ShowColorDialogAsync("Colore testo", _model.TextColorRGB);
+                if (chosen != null)
+                {
+                    _model.TextColorRGB = chosen;
+                }
             };
 
-            _model.SelectTransparentColorRequested += (_, _) =>
+            _model.SelectTransparentColorRequested += async (_, _) =>
             {
+                var chosen = await ShowColorDialogAsync("Colore trasparente", _model.TransparentColor);
+                if (chosen != null)
+                {
+                    _model.TransparentColor = chosen;
+                }
             };
 
             _model.ShowMessageRequested += async (_, args) =>
@@ -376,6 +386,35 @@ namespace ImageCatalog_2
             dialog.Content = BuildMessageDialogContent(message, () => dialog.Close());
 
             await dialog.ShowDialog(this);
+        }
+
+        /// <summary>
+        /// Opens a colour chooser seeded with the current value; OK gives the colour as "#RRGGBB",
+        /// which the image code reads, and Annulla (or closing the window) gives null.
+        /// </summary>
+        private async Task<string?> ShowColorDialogAsync(string title, string? currentColor)
+        {
+            var dialog = new Window
+            {
+                Title = title,
+                Width = 520,
+                CanResize = false,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                SizeToContent = SizeToContent.Height
+            };
+
+            var colorView = new ColorView
+            {
+                Color = Color.TryParse(currentColor, out var initial) ? initial : Colors.White,
+                IsAlphaVisible = false
+            };
+            var panel = (StackPanel)BuildConfirmationDialogContent(string.Empty,
+                () => dialog.Close($"#{colorView.Color.R:X2}{colorView.Color.G:X2}{colorView.Color.B:X2}"),
+                () => dialog.Close(null));
+            panel.Children[0] = colorView;
+            ((Button)((StackPanel)panel.Children[1]).Children[1]).Content = "OK";
+            dialog.Content = panel;
+            return await dialog.ShowDialog<string?>(this);
         }
 
         private async Task<bool> ShowConfirmationDialogAsync(string title, string message)
