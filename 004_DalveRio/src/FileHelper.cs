@@ -149,8 +149,7 @@ namespace DalveRio
                         newDirName = cartellaCounter.ToString();
                     // Left-pads with zeros to CounterSize digits, e.g. 7 with size 3 gives 007;
                     // longer names stay as they are.
-                    for (int i = 1; i <= options.CounterSize - newDirName.Length; i++)
-                        newDirName = "0" + newDirName;
+                    newDirName = newDirName.PadLeft(options.CounterSize, '0');
 
                     newDeskDir = new DirectoryInfo(Path.Combine(dirDest.FullName, options.Suffix + newDirName));
                 }

@@ -133,7 +133,7 @@ public class ImageCreatorImageSharp : IImageCreator
             }
             else if (_picSettings.AggNumTempMin)
             {
-                imgState.TestoFirmaPiccola = imgState.NomeFileBig + " ";
+                imgState.TestoFirmaPiccola = imgState.NomeFileBig + " " + imgState.DataFoto.ToShortTimeString();
             }
             else if (_picSettings.UsaOrarioMiniatura)
             {

@@ -251,6 +251,18 @@ public class SettingsDto
     /// <summary>
     /// Initial value is 99 files per folder; with CounterDigits 2 the counter runs to two digits.
     /// </summary>
+    [JsonPropertyName("CreateSubfolders")]
+    [XmlElement("DirDividi")]
+    public bool CreateSubfolders { get; set; }
+
+    [JsonPropertyName("UseProgressiveNumbering")]
+    [XmlElement("DirDividiProgressiva")]
+    public bool UseProgressiveNumbering { get; set; } = true;
+
+    [JsonPropertyName("UseFileNumbering")]
+    [XmlElement("DirDividiPerFile")]
+    public bool UseFileNumbering { get; set; }
+
     [JsonPropertyName("FilesPerFolder")]
     [XmlElement("DirDividiNumFile")]
     public int FilesPerFolder { get; set; } = 99;
