@@ -213,7 +213,7 @@ public class ImageCreatorImageSharp : IImageCreator
 
             // Find best font size that fits within both width and height constraints
             float finalFontSize = FindBestFontSize(longestLine, chosenFont.Name, Math.Max(6, fontSizeSetting), maxTextWidth, estimatedLineHeight);
-            var finalFont = SixLabors.Fonts.SystemFonts.CreateFont(chosenFont.Name, finalFontSize);
+            var finalFont = new Font(chosenFont, finalFontSize);
 
             // If this is the big image, persist the computed font size back to imgState (ImageProcessorEngine does this)
             if (!isThumbnail)
