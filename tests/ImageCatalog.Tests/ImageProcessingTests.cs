@@ -125,7 +125,8 @@ public class ImageProcessingTests
         };
 
         model.ProcessImagesCommand.Execute(null);
-        for (int wait = 0; !model.UiEnabled && wait < 1500; wait++)
+        // The command is available again once the run has unwound.
+        for (int wait = 0; !model.ProcessImagesCommand.CanExecute(null) && wait < 1500; wait++)
             await Task.Delay(20);
 
         Assert.True(model.UiEnabled);
