@@ -186,10 +186,9 @@ namespace DalveRio
                 var files = all.Select(x =>
                     {
                         FileInfo file = new(x);
-                        // The relative path comes from removing the source path text, trimming
-                        // backslashes, so it assumes Windows separators.
-                        var sourceDir = options.SourcePath.TrimEnd('\\');
-                        var remainingPath = file.FullName.Replace(sourceDir, "").TrimStart('\\');
+                        // The path below the source folder, whether the source was given
+                        // relative or absolute.
+                        var remainingPath = Path.GetRelativePath(options.SourcePath, file.FullName);
 
                         var destinationPath = Path.Combine(destDir, remainingPath);
 

@@ -149,6 +149,24 @@ public class ImageProcessingTests
         Assert.Equal(expected, string.Join(",", files.OrderBy(f => f.File.Name).Select(f => f.Directory.Name)));
     }
 
+    [Fact]
+    public void MirroredFolders_StayUnderTheDestination_WhenTheSourceIsRelative()
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-mirror").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "src", "gara"));
+        File.WriteAllBytes(Path.Combine(root, "src", "a.jpg"), []);
+        File.WriteAllBytes(Path.Combine(root, "src", "gara", "b.jpg"), []);
+        var service = new ImageCreationService(NullLogger<ImageCreationService>.Instance, new PicSettings(), null!);
+        var files = service.GetFilesToProcessPublic(new ImageCreationService.Options
+        {
+            SourcePath = Path.GetRelativePath(Environment.CurrentDirectory, Path.Combine(root, "src")) + "/",
+            DestinationPath = Path.Combine(root, "out") + "/",
+            AggiornaSottodirectory = true
+        });
+        Assert.Equal(new[] { "out", "out/gara" },
+            files.Select(f => Path.GetRelativePath(root, f.Directory.FullName).Replace('\\', '/')).Order());
+    }
+
     [Theory]
     [InlineData("Destra", "Basso", 175, 85)]
     [InlineData("Centro", "Centro", 100, 50)]
