@@ -248,9 +248,6 @@ public class SettingsDto
     [XmlElement("DirSottoDirectory")]
     public bool UpdateSubdirectories { get; set; }
 
-    /// <summary>
-    /// Initial value is 99 files per folder; with CounterDigits 2 the counter runs to two digits.
-    /// </summary>
     [JsonPropertyName("CreateSubfolders")]
     [XmlElement("DirDividi")]
     public bool CreateSubfolders { get; set; }
@@ -263,6 +260,9 @@ public class SettingsDto
     [XmlElement("DirDividiPerFile")]
     public bool UseFileNumbering { get; set; }
 
+    /// <summary>
+    /// Initial value is 99 files per folder; with CounterDigits 2 the counter runs to two digits.
+    /// </summary>
     [JsonPropertyName("FilesPerFolder")]
     [XmlElement("DirDividiNumFile")]
     public int FilesPerFolder { get; set; } = 99;
