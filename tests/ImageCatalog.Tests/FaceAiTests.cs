@@ -2,7 +2,6 @@ using ImageCatalog_2;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using Xunit;
 
 namespace ImageCatalog.Tests;
 
