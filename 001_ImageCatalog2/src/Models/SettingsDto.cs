@@ -248,6 +248,18 @@ public class SettingsDto
     [XmlElement("DirSottoDirectory")]
     public bool UpdateSubdirectories { get; set; }
 
+    [JsonPropertyName("CreateSubfolders")]
+    [XmlElement("DirDividi")]
+    public bool CreateSubfolders { get; set; }
+
+    [JsonPropertyName("UseProgressiveNumbering")]
+    [XmlElement("DirDividiProgressiva")]
+    public bool UseProgressiveNumbering { get; set; } = true;
+
+    [JsonPropertyName("UseFileNumbering")]
+    [XmlElement("DirDividiPerFile")]
+    public bool UseFileNumbering { get; set; }
+
     /// <summary>
     /// Initial value is 99 files per folder; with CounterDigits 2 the counter runs to two digits.
     /// </summary>
