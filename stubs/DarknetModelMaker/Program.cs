@@ -101,13 +101,13 @@ public static class Program
         const float threshold = 0.8f, paperWeight = 2f, margin = 0.25f, boxWidth = 1.5f;
         var glyphs = new Glyphs();
         float[] heights = [48, 57, 68];                                   // digit height in input px
-        float[] stretches = [0.45f, 0.55f, 0.67f, 0.82f, 1f, 1.22f, 1.5f, 1.83f];
-        // Each size twice, the digit 1 px left and 1 px right of the cell centre.
+        float[] stretches = [0.45f, 0.5f, 0.56f, 0.63f, 0.7f, 0.79f, 0.88f, 0.98f, 1.1f, 1.23f, 1.38f, 1.55f, 1.74f, 1.95f];
+        // Each size four times, the digit 1 px left or right and 1 px above or below the cell centre.
         var anchors = (from h in heights from r in stretches
                        let w = glyphs.Advance * r * h / glyphs.Height
                        where w <= 140
-                       from shift in new[] { -1, 1 }
-                       select (W: w, H: h, R: r, Shift: shift)).ToArray();
+                       from sx in new[] { -1, 1 } from sy in new[] { -1, 1 }
+                       select (W: w, H: h, R: r, Shift: sx, ShiftY: sy)).ToArray();
         int k = (int)Math.Ceiling(anchors.Max(a => Math.Max(a.W, a.H * (1 + 2 * margin))) / 4) | 1;
         var net = new Darknet(140, 120);
         net.Conv(1, 4, 4, "linear", [0f], Enumerable.Repeat(1f / 48, 48).ToArray());
@@ -116,20 +116,21 @@ public static class Program
         var biases = new float[anchors.Length * 15];
         for (int a = 0; a < anchors.Length; a++)
         {
-            var (w, h, r, shift) = anchors[a];
+            var (w, h, r, shift, shiftY) = anchors[a];
             float scale = h / glyphs.Height;
             biases[a * 15] = MathF.Log((2f + shift) / (2f - shift));
+            biases[a * 15 + 1] = MathF.Log((2f + shiftY) / (2f - shiftY));
             biases[a * 15 + 4] = Sure;
             for (int d = 0; d < 10; d++)
             {
                 // The digit's ink per input pixel round the kernel centre, then per 4x4 cell with the digit
-                // moved by -1 to 1 px: the mean of those is the template's ink, and their mean score
+                // moved a further -1 to 1 px each way: the mean of those is the template's ink, and their mean score
                 // (through the same logistic) the score of a perfect match, which the template is scaled to.
                 int n = k * 4 + 4;
                 var pixels = new float[n, n];
                 for (int y = 0; y < n; y++)
                     for (int x = 0; x < n; x++)
-                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f - shift) / (scale * r), (y + 0.5f - n / 2f) / scale);
+                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f - shift) / (scale * r), (y + 0.5f - n / 2f - shiftY) / scale);
                 var moved = new float[9][];
                 var expected = new float[k * k];
                 var inBox = new float[k * k];
