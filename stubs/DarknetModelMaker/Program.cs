@@ -124,8 +124,8 @@ public static class Program
             for (int d = 0; d < 10; d++)
             {
                 // The digit's ink per input pixel round the kernel centre, then per 4x4 cell with the digit
-                // moved a further -1 to 1 px each way: the mean of those is the template's ink, and their mean score
-                // (through the same logistic) the score of a perfect match, which the template is scaled to.
+                // moved a further -1 to 1 px each way: the mean of those is the template's ink, and their
+                // mean score (through the same logistic) that of a perfect match, which is scaled to 1.
                 int n = k * 4 + 4;
                 var pixels = new float[n, n];
                 for (int y = 0; y < n; y++)
