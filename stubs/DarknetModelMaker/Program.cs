@@ -107,7 +107,7 @@ public static class Program
                        let w = glyphs.Advance * r * h / glyphs.Height
                        where w <= 140
                        from sx in new[] { -1, 1 } from sy in new[] { -1, 1 }
-                       select (W: w, H: h, R: r, Shift: sx, ShiftY: sy)).ToArray();
+                       select (W: w, H: h, R: r, ShiftX: sx, ShiftY: sy)).ToArray();
         int k = (int)Math.Ceiling(anchors.Max(a => Math.Max(a.W, a.H * (1 + 2 * margin))) / 4) | 1;
         var net = new Darknet(140, 120);
         net.Conv(1, 4, 4, "linear", [0f], Enumerable.Repeat(1f / 48, 48).ToArray());
@@ -116,9 +116,9 @@ public static class Program
         var biases = new float[anchors.Length * 15];
         for (int a = 0; a < anchors.Length; a++)
         {
-            var (w, h, r, shift, shiftY) = anchors[a];
+            var (w, h, r, shiftX, shiftY) = anchors[a];
             float scale = h / glyphs.Height;
-            biases[a * 15] = MathF.Log((2f + shift) / (2f - shift));
+            biases[a * 15] = MathF.Log((2f + shiftX) / (2f - shiftX));
             biases[a * 15 + 1] = MathF.Log((2f + shiftY) / (2f - shiftY));
             biases[a * 15 + 4] = Sure;
             for (int d = 0; d < 10; d++)
@@ -130,7 +130,7 @@ public static class Program
                 var pixels = new float[n, n];
                 for (int y = 0; y < n; y++)
                     for (int x = 0; x < n; x++)
-                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f - shift) / (scale * r), (y + 0.5f - n / 2f - shiftY) / scale);
+                        pixels[y, x] = glyphs.Coverage(d, (x + 0.5f - n / 2f - shiftX) / (scale * r), (y + 0.5f - n / 2f - shiftY) / scale);
                 var moved = new float[9][];
                 var expected = new float[k * k];
                 var inBox = new float[k * k];
