@@ -408,12 +408,9 @@ namespace ImageCatalog_2
                 Color = Color.TryParse(currentColor, out var initial) ? initial : Colors.White,
                 IsAlphaVisible = false
             };
-            var panel = (StackPanel)BuildConfirmationDialogContent(string.Empty,
+            dialog.Content = BuildConfirmationDialogContent(colorView, "OK",
                 () => dialog.Close($"#{colorView.Color.R:X2}{colorView.Color.G:X2}{colorView.Color.B:X2}"),
                 () => dialog.Close(null));
-            panel.Children[0] = colorView;
-            ((Button)((StackPanel)panel.Children[1]).Children[1]).Content = "OK";
-            dialog.Content = panel;
             return await dialog.ShowDialog<string?>(this);
         }
 
@@ -475,6 +472,17 @@ namespace ImageCatalog_2
         }
 
         private static Control BuildConfirmationDialogContent(string message, Action confirmDialog, Action cancelDialog)
+            => BuildConfirmationDialogContent(new TextBlock
+            {
+                Text = message,
+                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                MaxWidth = 460
+            }, "Sovrascrivi", confirmDialog, cancelDialog);
+
+        /// <summary>
+        /// The body above an Annulla button and a confirm button with the given text.
+        /// </summary>
+        private static Control BuildConfirmationDialogContent(Control body, string confirmText, Action confirmDialog, Action cancelDialog)
         {
             var panel = new StackPanel
             {
@@ -482,12 +490,7 @@ namespace ImageCatalog_2
                 Spacing = 12
             };
 
-            panel.Children.Add(new TextBlock
-            {
-                Text = message,
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                MaxWidth = 460
-            });
+            panel.Children.Add(body);
 
             var actions = new StackPanel
             {
@@ -508,7 +511,7 @@ namespace ImageCatalog_2
 
             var confirmButton = new Button
             {
-                Content = "Sovrascrivi",
+                Content = confirmText,
                 MinWidth = 96
             };
             confirmButton.Click += (_, _) =>

@@ -12,9 +12,9 @@ namespace ImageCatalog_2;
 internal static class CommandLineOperationRunner
 {
     /// <summary>
-    /// Any of these flags (help included, so usage prints without a window), or an inline --operation= or --config= form, marks the launch as
+    /// Any of these flags, or an inline --operation= or --config= form, marks the launch as
     /// headless. The inline --op=, --models= and other forms are parsed later but do not trigger
-    /// headless mode on their own.
+    /// headless mode on their own. The help flags are among them, so usage prints without a window.
     /// </summary>
     private static readonly HashSet<string> HeadlessMarkers = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -17,6 +17,11 @@ public sealed class RaceUploadCommunicationClient(HttpClient httpClient, IOption
 {
     private readonly CatalogCommunicationOptions _options = options.Value;
 
+    /// <summary>
+    /// BaseUri with a trailing slash, so relative page paths keep its last segment.
+    /// </summary>
+    private readonly Uri _baseUri = options.Value.BaseUri.AbsoluteUri.EndsWith('/') ? options.Value.BaseUri : new Uri(options.Value.BaseUri.AbsoluteUri + "/");
+
     public void Dispose() => httpClient.Dispose();
 
     public Task<RawEndpointResponse> LoginAdminAsync(AdminLoginRequest request, CancellationToken cancellationToken = default)
@@ -180,8 +185,7 @@ public sealed class RaceUploadCommunicationClient(HttpClient httpClient, IOption
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, Func<HttpContent>? content, CancellationToken cancellationToken)
     {
-        var baseUri = _options.BaseUri.AbsoluteUri.EndsWith('/') ? _options.BaseUri : new Uri(_options.BaseUri.AbsoluteUri + "/");
-        var uri = new Uri(baseUri, path);
+        var uri = new Uri(_baseUri, path);
         for (var attempt = 0; ; attempt++)
         {
             using var request = new HttpRequestMessage(method, uri) { Content = content?.Invoke() };

@@ -60,17 +60,15 @@ public class NumberAiTests
         Assert.Equal(0, await CommandLineOperationRunner.RunAsync(TestApp.Services,
             ["--config", settings, "--operation", "number-ai", "--models", models, "--csv", csv]));
         var rows = File.ReadAllText(csv).Split('\r', StringSplitOptions.RemoveEmptyEntries);
+        // Several numbers in a photo come in the engine's order.
+        Assert.Equal(3, rows.Length);
         Assert.Equal("filename,text", rows[0]);
-        Assert.Equal(["one.jpg,123", "two.jpg:58,904"], rows.Skip(1).Select(Sorted).Order());
+        Assert.Contains("one.jpg,123", rows);
+        Assert.Contains(rows, row => row is "two.jpg,\"58,904\"" or "two.jpg,\"904,58\"");
 
         Assert.Equal(0, await CommandLineOperationRunner.RunAsync(TestApp.Services,
             ["--config", settings, "--operation", "number-ai", "--models", models, "--csv", csv, "--include-thumbnails"]));
         Assert.Contains("tn_one.jpg,7", File.ReadAllText(csv).Split('\r'));
-
-        // Several numbers in a photo come in the engine's order: compared as a set.
-        static string Sorted(string row) => row.Contains('"')
-            ? row[..row.IndexOf(',')] + ":" + string.Join(",", row[(row.IndexOf('"') + 1)..^1].Split(',').Order())
-            : row;
     }
 
     [Fact]

@@ -67,7 +67,12 @@ public partial class FaceAiTabView
 
     private static class XamlClosure_2
     {
-        public static object Build_1(IServiceProvider serviceProvider) => new FilePathToBitmapConverter();
+        /// <summary>
+        /// Stateless, so the view's resource and every gallery card share it.
+        /// </summary>
+        private static readonly FilePathToBitmapConverter BitmapConverter = new();
+
+        public static object Build_1(IServiceProvider serviceProvider) => BitmapConverter;
 
         /// <summary>
         /// The result grid's "Candidati" cell.
@@ -95,7 +100,7 @@ public partial class FaceAiTabView
                 Width = 184,
                 Height = 120,
                 Stretch = Stretch.UniformToFill,
-                [!Image.SourceProperty] = new Binding("ResolvedImagePath") { Converter = new FilePathToBitmapConverter() }
+                [!Image.SourceProperty] = new Binding("ResolvedImagePath") { Converter = BitmapConverter }
             });
             card.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("PhotoId"), TextTrimming = TextTrimming.CharacterEllipsis });
             card.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("ScoreDisplay"), Opacity = 0.8 });
