@@ -1304,6 +1304,7 @@ namespace ImageCatalog_2
 
                 _thumbnailOption = value;
                 NotifyPropertyChanged(nameof(ThumbnailOption));
+                NotifyPropertyChanged(nameof(ThumbnailOptionIndex));
                 NotifyPropertyChanged(nameof(AddTextToThumbnails));
                 NotifyPropertyChanged(nameof(AddTimeToThumbnails));
                 NotifyPropertyChanged(nameof(ShowPhotoNumber));

@@ -39,6 +39,14 @@ public class ImageCreatorImageSharp : IImageCreator
         {
             _logger.LogInformation("[ImageSharp] Processing {File} -> {Dest}", imgState.WorkFile?.FullName, imgState.DestDir?.FullName);
 
+            // Without OverwriteFiles a photo already in the destination is left as it is, and its
+            // thumbnail too.
+            if (!_picSettings.OverwriteFiles && File.Exists(Path.Combine(imgState.DestDir!.FullName, imgState.NomeFileBig!)))
+            {
+                _logger.LogInformation("[ImageSharp] Skipped {File}: already in {Dest}", imgState.NomeFileBig, imgState.DestDir.FullName);
+                return;
+            }
+
             // Load source once
             using var fs = File.OpenRead(imgState.WorkFile!.FullName);
             // Decoded as Rgba32 and loaded only once. Both outputs are cloned from this oriented
@@ -123,6 +131,9 @@ public class ImageCreatorImageSharp : IImageCreator
 
         // Set data foto fallback
         imgState.DataFoto = imgState.CreationDate ?? DateTime.Now;
+        // Race time since the start as h:mm:ss, after the time label when there is one.
+        var tempoGara = imgState.DataFoto - imgState.DataPartenzaI;
+        imgState.TempMinText = JoinCaption(imgState.TestoOrario, $"{(int)tempoGara.TotalHours}:{tempoGara:mm\\:ss}");
 
         // If this is a thumbnail and no small text specified, infer from big name
         if (isThumbnail && string.IsNullOrEmpty(imgState.TestoFirmaPiccola))
@@ -139,6 +150,14 @@ public class ImageCreatorImageSharp : IImageCreator
             {
                 imgState.TestoFirmaPiccola = imgState.DataFoto.ToShortTimeString();
             }
+            else if (_picSettings.AggiungiScritteMiniature)
+            {
+                imgState.TestoFirmaPiccola = PhotoCaption(imgState);
+            }
+            else if (_picSettings.AggTempoGaraMin)
+            {
+                imgState.TestoFirmaPiccola = imgState.TempMinText;
+            }
             else
             {
                 imgState.TestoFirmaPiccola ??= string.Empty;
@@ -146,7 +165,7 @@ public class ImageCreatorImageSharp : IImageCreator
         }
 
         // TEXT overlay (similar to ImageProcessorEngine.Process)
-        string? firmaToUse = isThumbnail ? imgState.TestoFirmaPiccola : (imgState.FotoRuotaADestra || imgState.FotoRuotaASinistra ? imgState.TestoFirmaV : imgState.TestoFirma);
+        string? firmaToUse = isThumbnail ? imgState.TestoFirmaPiccola : PhotoCaption(imgState);
 
         // If no signature provided, optionally use filename
         if (string.IsNullOrEmpty(firmaToUse) && _picSettings.TestoNome)
@@ -161,17 +180,18 @@ public class ImageCreatorImageSharp : IImageCreator
 
             // create font from settings or fallback to first system font
             Font chosenFont;
+            var fontStyle = _picSettings.Grassetto ? FontStyle.Bold : FontStyle.Regular;
             try
             {
                 // A null IlFont falls back to the first installed family. If no system fonts are
                 // installed, First() throws here and again in the catch.
                 var fontName = _picSettings.IlFont ?? SixLabors.Fonts.SystemFonts.Collection.Families.First().Name;
-                chosenFont = SixLabors.Fonts.SystemFonts.CreateFont(fontName, Math.Max(6, fontSizeSetting));
+                chosenFont = SixLabors.Fonts.SystemFonts.CreateFont(fontName, Math.Max(6, fontSizeSetting), fontStyle);
             }
             catch
             {
                 var defaultFont = SixLabors.Fonts.SystemFonts.Collection.Families.First();
-                chosenFont = SixLabors.Fonts.SystemFonts.CreateFont(defaultFont.Name, Math.Max(6, fontSizeSetting));
+                chosenFont = SixLabors.Fonts.SystemFonts.CreateFont(defaultFont.Name, Math.Max(6, fontSizeSetting), fontStyle);
             }
 
             // Text color from settings
@@ -499,10 +519,29 @@ public class ImageCreatorImageSharp : IImageCreator
 
         var encoder = GetEncoderForExtension(Path.GetExtension(outputPath)?.ToLowerInvariant() ?? string.Empty, quality);
 
-        // FileMode.Create overwrites any existing file at this path.
+        // FileMode.Create overwrites an existing file at this path; without OverwriteFiles,
+        // CreateImageAsync has already left out a photo whose output exists.
         await using var fsOut = File.Open(outputPath, FileMode.Create, FileAccess.Write);
         await working.SaveAsync(fsOut, encoder).ConfigureAwait(false);
     }
+
+    // The photo's caption: the text for its orientation, then the time and the race time when asked.
+    private string PhotoCaption(ImageState imgState)
+    {
+        string caption = imgState.FotoRuotaADestra || imgState.FotoRuotaASinistra ? imgState.TestoFirmaV : imgState.TestoFirma;
+        if (_picSettings.UsaOrarioTestoApplicare)
+        {
+            caption = JoinCaption(caption, imgState.DataFoto.ToShortTimeString());
+        }
+        if (_picSettings.UsaTempoGaraTestoApplicare)
+        {
+            caption = JoinCaption(caption, imgState.TempMinText);
+        }
+        return caption;
+    }
+
+    // Adds a part after a space; an empty caption takes the part alone.
+    private static string JoinCaption(string? caption, string part) => string.IsNullOrEmpty(caption) ? part : caption + " " + part;
 
     // Basic preparation: fill names and defaults similar to ImageProcessorEngine.PrepareVariables
     private void PrepareVariablesMinimal(ImageState imgState)

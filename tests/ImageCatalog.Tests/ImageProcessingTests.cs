@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using AutoMapper;
 using DalveRio;
 using ImageCatalog_2;
 using Microsoft.Extensions.DependencyInjection;
@@ -209,5 +210,61 @@ public class ImageProcessingTests
 
         Assert.Equal(expected.Replace("TIME", new DateTime(2024, 5, 1, 9, 15, 30).ToShortTimeString()), state.TestoFirmaPiccola);
         Assert.True(File.Exists(Path.Combine(root, "out", "tn_p.jpg")));
+    }
+    [Fact]
+    public async Task Captions_AddTimeAndLabelledRaceTimeInBold_AndTheThumbnailModesCarryThem()
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-caption").FullName;
+        Photo(Path.Combine(root, "p.jpg"), 600, 400, taken: "2024:05:01 09:15:30");
+
+        // As ProcessImages joins them: the window's settings, the program's mapping, the image creator.
+        async Task<(string Thumbnail, int Ink)> Run(DataModel.ThumbnailOptionEnum mode, bool bold)
+        {
+            var model = TestApp.Services.GetRequiredService<DataModel>();
+            model.HorizontalText = "GARA";
+            model.FontName = "DejaVu Sans";
+            model.FontBold = bold;
+            model.AddTime = model.AddRaceTime = true;
+            model.RaceStartDate = new DateTime(2024, 5, 1, 8, 0, 0);
+            model.TimeLabel = "Tempo";
+            model.PhotoBigWidth = model.PhotoBigHeight = 600;
+            model.ThumbnailOption = mode;
+            var settings = TestApp.Services.GetRequiredService<IMapper>().Map<PicSettings>(model);
+            var state = new ImageState { WorkFile = new FileInfo(Path.Combine(root, "p.jpg")), DestDir = new DirectoryInfo(Path.Combine(root, mode.ToString())) };
+            await new ImageCreatorImageSharp(settings, NullLogger<ImageCreatorImageSharp>.Instance).CreateImageAsync(state, null);
+            using var big = Image.Load<Rgba32>(Path.Combine(state.DestDir.FullName, "p.jpg"));
+            return (state.TestoFirmaPiccola, ChangedPixels(big, 0, big.Height));
+        }
+
+        var text = await Run(DataModel.ThumbnailOptionEnum.Text, bold: true);
+        var raceTime = await Run(DataModel.ThumbnailOptionEnum.RaceTime, bold: false);
+        Assert.Equal($"GARA {new DateTime(2024, 5, 1, 9, 15, 30).ToShortTimeString()} Tempo 1:15:30", text.Thumbnail);
+        Assert.Equal("Tempo 1:15:30", raceTime.Thumbnail);
+        // The same caption on both photos, drawn heavier in bold.
+        Assert.True(text.Ink > raceTime.Ink * 1.2, $"{text.Ink} vs {raceTime.Ink}");
+    }
+
+    [Fact]
+    public async Task CommandLine_LeavesAnExistingPhotoAlone_UnlessOverwriteIsOn()
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-overwrite").FullName;
+        Photo(Path.Combine(root, "src", "p.jpg"), 300, 200);
+        var output = Path.Combine(root, "out");
+        Directory.CreateDirectory(output);
+        File.WriteAllText(Path.Combine(output, "p.jpg"), "first run");
+        var settings = TestApp.Services.GetRequiredService<DataModel>();
+        settings.SourcePath = Path.Combine(root, "src");
+        settings.DestinationPath = output;
+        settings.ThumbnailPrefix = "tn_";
+        var file = Path.Combine(root, "settings.xml");
+
+        foreach (var overwrite in new[] { false, true })
+        {
+            settings.OverwriteImages = overwrite;
+            await settings.SaveSettingsToFileAsync(file);
+            Assert.Equal(0, await CommandLineOperationRunner.RunAsync(TestApp.Services, ["--config", file, "--operation", "image-processing"]));
+            Assert.Equal(overwrite, File.ReadAllText(Path.Combine(output, "p.jpg")) != "first run");
+            Assert.Equal(overwrite, File.Exists(Path.Combine(output, "tn_p.jpg")));
+        }
     }
 }

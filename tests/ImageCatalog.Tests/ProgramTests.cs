@@ -46,6 +46,8 @@ public class ProgramTests
             await saved.SaveSettingsToFileAsync(file);
             CultureInfo.CurrentCulture = new CultureInfo("en-US");
             var loaded = TestApp.Services.GetRequiredService<DataModel>();
+            var changed = new List<string?>();
+            loaded.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             await loaded.LoadSettingsFromFileAsync(file);
 
             Assert.Equal("Maratona <di> Roma & co", loaded.HorizontalText);
@@ -53,6 +55,9 @@ public class ProgramTests
             Assert.Equal(0.45, loaded.FaceMatcherTolerance);
             Assert.True(loaded.AddLogo);
             Assert.Equal(DataModel.ThumbnailOptionEnum.FileNameAndTime, loaded.ThumbnailOption);
+            // The thumbnail mode's combo box follows the loaded mode.
+            Assert.Contains(nameof(DataModel.ThumbnailOptionIndex), changed);
+            Assert.Equal((int)DataModel.ThumbnailOptionEnum.FileNameAndTime, loaded.ThumbnailOptionIndex);
             Assert.Equal(raceStart, loaded.RaceStartDate);
         }
         finally
