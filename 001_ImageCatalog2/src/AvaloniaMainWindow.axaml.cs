@@ -332,12 +332,12 @@ namespace ImageCatalog_2
             }
             finally
             {
-                // The flag is cleared before Close() so that, if the re-raised Closing is
-                // cancelled elsewhere, a later close attempt stops any running encoder or matcher
-                // again. The reset sits in finally so that even if a stop throws, the window still
-                // closes.
-                _isStoppingFaceEncoderForClose = false;
+                // Close() raises Closing at once, which the set flag lets through; the flag is
+                // cleared afterwards so that, if that Closing is cancelled elsewhere, a later close
+                // attempt stops any running encoder or matcher again. This sits in finally so that
+                // even if a stop throws, the window still closes.
                 Close();
+                _isStoppingFaceEncoderForClose = false;
             }
         }
 

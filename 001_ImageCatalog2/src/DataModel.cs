@@ -1094,8 +1094,8 @@ namespace ImageCatalog_2
         }
 
         /// <summary>
-        /// Turning this on clears the four thumbnail overlay fields directly, without going through
-        /// ThumbnailOption; turning it off restores nothing.
+        /// Turning this on sets ThumbnailOption to None, so no other thumbnail overlay stays
+        /// applied; turning it off restores nothing.
         /// </summary>
         public bool ShowPhotoNumber
         {
@@ -1115,6 +1115,7 @@ namespace ImageCatalog_2
                     _addTextToThumbnails = false;
                     _addNumberAndTimeToThumbnails = false;
                     _addRaceTimeToThumbnails = false;
+                    ThumbnailOption = ThumbnailOptionEnum.None;
                     NotifyPropertyChanged(nameof(AddTimeToThumbnails));
                     NotifyPropertyChanged(nameof(AddTextToThumbnails));
                     NotifyPropertyChanged(nameof(AddNumberAndTimeToThumbnails));
@@ -1450,8 +1451,8 @@ namespace ImageCatalog_2
 
         /// <summary>
         /// Copies UI state into the shared PicSettings and runs the coordinator. The UI is
-        /// re-enabled and the status set to "Finito" after every outcome, including cancel and
-        /// error.
+        /// re-enabled after every outcome; the status is set to "Finito" after a finished or
+        /// cancelled run, while an error is shown and rethrown.
         /// </summary>
         public async Task ProcessImages()
         {
@@ -1534,6 +1535,10 @@ namespace ImageCatalog_2
             {
                 _logger.LogError(ex, "Errore durante l'elaborazione delle immagini");
                 ProcessingStatus = $"Errore: {ex.Message}";
+                // A photo that fails ends the run; the error stays shown and reaches the caller,
+                // so the command line exits with 1.
+                UiEnabled = true;
+                throw;
             }
             finally
             {
@@ -1541,8 +1546,7 @@ namespace ImageCatalog_2
                 MainToken = null;
             }
 
-            // Runs after an error too, so the "Errore" status set in the catch is replaced by
-            // "Finito".
+            // Reached after a finished or cancelled run, not after an error.
             ProcessingStatus = "Finito";
             UiEnabled = true;
         }
@@ -3389,9 +3393,9 @@ namespace ImageCatalog_2
         }
 
         /// <summary>
-        /// Picks the newest face_encodings_*_&lt;race&gt;.pkl for this destination's race name,
-        /// with the name as tie-breaker; encodings from other destinations in the same folder are
-        /// ignored.
+        /// Picks the newest face_encodings_&lt;yyyyMMdd_HHmmss&gt;_&lt;race&gt;.pkl for this
+        /// destination's race name, with the name as tie-breaker; encodings from other destinations
+        /// in the same folder, such as a race whose name ends with this one, are ignored.
         /// </summary>
         internal static string? ResolveLatestFaceUploadSourceFile(string? outputFolderPath, string? imagesFolderPath)
         {
@@ -3402,7 +3406,7 @@ namespace ImageCatalog_2
             }
 
             var raceName = BuildSafeFaceEncoderRaceName(NormalizeDirectoryPathArgument(imagesFolderPath));
-            var searchPattern = $"face_encodings_*_{raceName}.pkl";
+            var searchPattern = $"face_encodings_????????_??????_{raceName}.pkl";
 
             return new DirectoryInfo(normalizedOutputFolderPath)
                 .EnumerateFiles(searchPattern, SearchOption.TopDirectoryOnly)

@@ -75,7 +75,16 @@ namespace ObraBex.Core
 
             if (_cfg.UseGpu)
             {
-                EnsureGpuRuntimeValidated();
+                try
+                {
+                    EnsureGpuRuntimeValidated();
+                }
+                catch
+                {
+                    // The caller never gets this engine, so the nets loaded above are released here.
+                    Dispose();
+                    throw;
+                }
             }
         }
 
@@ -325,6 +334,8 @@ namespace ObraBex.Core
 
             using (var image = Cv2.ImRead(filePath, ImreadModes.Color))
             {
+                // The shared detection net is used under its lock, as in DetectTextRegions.
+                lock (_detectionLock)
                 using (var blob = CvDnn.BlobFromImage(image, 1.0 / 255.0, _cfg.DetectionInputSize, new Scalar(0, 0, 0), true, false))
                 {
                     _detectionNet.SetInput(blob);
@@ -435,7 +446,11 @@ namespace ObraBex.Core
             }
 
             var bag = new ConcurrentBag<ImageResult>();
-            var total = files.Length;
+            // Skipped "tn_" files are left out of the total, as on the GPU path, so progress
+            // reaches it.
+            var total = skipTextNegative
+                ? files.Count(f => !Path.GetFileName(f).StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
+                : files.Length;
             var processed = 0;
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -468,7 +483,7 @@ namespace ObraBex.Core
                         cancellationToken.ThrowIfCancellationRequested();
                         var name = Path.GetFileName(f);
                         // Files whose names start with "tn_" return before the try, so they add no
-                        // result row and no progress report.
+                        // result row and no progress report; the total leaves them out.
                         if (skipTextNegative && name.StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
                         {
                             return;

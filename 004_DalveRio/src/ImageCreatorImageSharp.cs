@@ -276,9 +276,8 @@ public class ImageCreatorImageSharp : IImageCreator
             }
             else if (posizioneFirma == "BASSO")
             {
-                // Here Margine is read as a percentage of image height, while ALTO above uses it
-                // as pixels.
-                originY = (float)(working.Height - estTextHeight - (working.Height * _picSettings.Margine / 100.0));
+                // Margine is in pixels here too, as for ALTO above.
+                originY = working.Height - estTextHeight - _picSettings.Margine;
             }
             else
             {
@@ -359,6 +358,8 @@ public class ImageCreatorImageSharp : IImageCreator
                     using var logoStream = new MemoryStream(logoData);
                     logoImg = await SixLabors.ImageSharp.Image.LoadAsync<Rgba32>(logoStream).ConfigureAwait(false);
                 }
+                // Released however the drawing below ends, an exception included.
+                using var loadedLogo = logoImg;
 
                 // Size parameters
                 int logoWidthMax = _picSettings.LogoAltezza;
@@ -500,7 +501,6 @@ public class ImageCreatorImageSharp : IImageCreator
                 yPosOfWm = Math.Max(0, Math.Min(yPosOfWm, working.Height - nuovaSize.Height));
 
                 working.Mutate(ctx => ctx.DrawImage(logoImg, new Point(xPosOfWm, yPosOfWm), (float)transparency));
-                logoImg.Dispose();
             }
             catch (Exception ex)
             {
@@ -640,8 +640,11 @@ public class ImageCreatorImageSharp : IImageCreator
         {
             switch (imgState.Orientation)
             {
-                case Orientations.BottomRight:
-                case Orientations.BottomLeft:
+                // The orientations that turn the photo a quarter; upside-down ones stay landscape.
+                case Orientations.RightTop:
+                case Orientations.RightBottom:
+                    imgState.FotoRuotaADestra = true;
+                    break;
                 case Orientations.LeftTop:
                 case Orientations.LftBottom:
                     imgState.FotoRuotaASinistra = true;

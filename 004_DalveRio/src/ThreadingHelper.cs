@@ -39,8 +39,12 @@ namespace DalveRio
                 // now start running each one of the tasks
                 foreach (var task in tasks)
                 {
-                    // Throttle so we have a max of maximumToRunInParallel tasks running at once.
-                    throttler.Wait(timeoutInMilliseconds, cancellationToken);
+                    // Throttle so we have a max of maximumToRunInParallel tasks running at once; a
+                    // timeout starts no more tasks.
+                    if (!throttler.Wait(timeoutInMilliseconds, cancellationToken))
+                    {
+                        throw new TimeoutException("No task slot was freed within the timeout.");
+                    }
                     // Exceptions in the task will be thrown in WaitAll below.
                     cancellationToken.ThrowIfCancellationRequested();
                     // Starts on the default task scheduler.
@@ -48,8 +52,9 @@ namespace DalveRio
                 }
                 // Wait for all of the provided tasks to complete.
                 // We wait on the list of "post" tasks instead of the original tasks, otherwise there is a potential race condition where the throttler's using block is exited before some Throttled tasks have called throttler.Release() 
-                // having the "post" tasks wait on the user provided tasks also gives them a chance to propagate any exceptions.
+                // The "post" tasks succeed even when a user provided task fails, so the tasks themselves are waited on after them to propagate any exceptions.
                 Task.WaitAll(postTaskTasks.ToArray(), cancellationToken);
+                Task.WaitAll(tasks.ToArray());
             }
         }
     }

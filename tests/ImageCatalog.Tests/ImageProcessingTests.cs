@@ -109,6 +109,29 @@ public class ImageProcessingTests
     }
 
     [Fact]
+    public async Task APhotoThatFailsToLoad_FailsTheRun_OnTheCommandLineAndInTheWindow()
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-bad").FullName;
+        Photo(Path.Combine(root, "src", "a.jpg"), 300, 200);
+        File.WriteAllBytes(Path.Combine(root, "src", "b.jpg"), [0xFF, 0xD8, 0xFF]);
+        var model = TestApp.Services.GetRequiredService<DataModel>();
+        model.SourcePath = Path.Combine(root, "src");
+        model.DestinationPath = Path.Combine(root, "out");
+        var file = Path.Combine(root, "settings.xml");
+        await model.SaveSettingsToFileAsync(file);
+
+        Assert.Equal(1, await CommandLineOperationRunner.RunAsync(TestApp.Services, ["--config", file, "--operation", "image-processing"]));
+
+        // In the window the error stays shown and the button is available again.
+        model.ProcessImagesCommand.Execute(null);
+        for (int wait = 0; !model.ProcessImagesCommand.CanExecute(null) && wait < 1500; wait++)
+            await Task.Delay(20);
+        Assert.True(model.ProcessImagesCommand.CanExecute(null));
+        Assert.True(model.UiEnabled);
+        Assert.StartsWith("Errore:", model.ProcessingStatus);
+    }
+
+    [Fact]
     public async Task Stop_CancelsARunningBatch()
     {
         var root = Directory.CreateTempSubdirectory("imagecatalog-stop").FullName;
@@ -187,6 +210,48 @@ public class ImageProcessingTests
         using var output = Image.Load<Rgba32>(Path.Combine(root, "out", "p.jpg"));
         foreach (var (x, y) in new[] { (175, 85), (100, 50), (25, 15) })
             Assert.Equal((x, y) == (blueX, blueY), Near(output[x, y], new Rgba32(0, 0, 255)));
+    }
+
+    [Fact]
+    public async Task BottomCaption_KeepsItsMarginInPixels()
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-bottom").FullName;
+        Photo(Path.Combine(root, "p.jpg"), 600, 400);
+        var settings = new PicSettings
+        {
+            LarghezzaBig = 600, AltezzaBig = 600, TestoFirmaStart = "GARA", IlFont = "DejaVu Sans", DimStandard = 40,
+            Posizione = "Basso", Margine = 20
+        };
+        var state = new ImageState { WorkFile = new FileInfo(Path.Combine(root, "p.jpg")), DestDir = new DirectoryInfo(Path.Combine(root, "out")) };
+        await new ImageCreatorImageSharp(settings, NullLogger<ImageCreatorImageSharp>.Instance).CreateImageAsync(state, null);
+
+        // A 40 px caption 20 px above the bottom edge, not 20 percent of the height (80 px).
+        using var big = Image.Load<Rgba32>(Path.Combine(root, "out", "p.jpg"));
+        Assert.Equal(0, ChangedPixels(big, 0, 330));
+        Assert.True(ChangedPixels(big, 330, 400) > 0);
+    }
+
+    [Theory]
+    [InlineData((ushort)6, true)]
+    [InlineData((ushort)8, true)]
+    [InlineData((ushort)3, false)]
+    public async Task QuarterTurnedPhotos_TakeTheVerticalCaption(ushort orientation, bool vertical)
+    {
+        var root = Directory.CreateTempSubdirectory("imagecatalog-turn").FullName;
+        Photo(Path.Combine(root, "p.jpg"), 300, 200, orientation);
+        var settings = new PicSettings { LarghezzaBig = 300, AltezzaBig = 300, UsaRotazioneAutomatica = true };
+        var state = new ImageState { WorkFile = new FileInfo(Path.Combine(root, "p.jpg")), DestDir = new DirectoryInfo(Path.Combine(root, "out")) };
+        await new ImageCreatorImageSharp(settings, NullLogger<ImageCreatorImageSharp>.Instance).CreateImageAsync(state, null);
+
+        Assert.Equal(vertical, state.FotoRuotaADestra || state.FotoRuotaASinistra);
+    }
+
+    [Fact]
+    public void ThrottledTasks_PassOnAFailure()
+    {
+        var tasks = new[] { new Task(() => { }), new Task(() => throw new IOException("disk")) };
+        var error = Assert.Throws<AggregateException>(() => ThreadingHelper.StartAndWaitAllThrottled(tasks, 1));
+        Assert.IsType<IOException>(error.InnerException);
     }
 
     [Theory]

@@ -72,6 +72,25 @@ public class NumberAiTests
     }
 
     [Fact]
+    public async Task CommandLine_NumberAi_Fails_WhenTheModelsFolderLacksTheModels()
+    {
+        var race = Path.Combine(_root, "Gara");
+        Directory.CreateDirectory(race);
+        // More photos than the workers' queue holds, so the run waits on workers that never start.
+        for (int i = 0; i < 20; i++)
+            File.WriteAllBytes(Path.Combine(race, $"{i}.jpg"), []);
+        var models = Directory.CreateDirectory(Path.Combine(_root, "models")).FullName;
+        var settings = Path.Combine(_root, "settings.xml");
+        var store = new ImageCatalog.ParametriSetup(settings);
+        store.AggiornaParametro("DirDestinazione", race);
+        store.SalvaParametriSetup();
+
+        var run = CommandLineOperationRunner.RunAsync(TestApp.Services,
+            ["--config", settings, "--operation", "number-ai", "--models", models, "--csv", Path.Combine(_root, "numeri.csv")]);
+        Assert.Equal(1, await run.WaitAsync(TimeSpan.FromSeconds(60)));
+    }
+
+    [Fact]
     public void Csv_QuotesAMultiNumberResult_AndSkipsBlankOnes()
     {
         var csv = Path.Combine(_root, "out", "numbers.csv");

@@ -334,6 +334,8 @@ public partial class FaceAiTabView : UserControl
         // right-aligned row.
         var closeButton = new Button { Content = "Chiudi", MinWidth = 88 };
         closeButton.Click += (_, __) => dialog.Close();
+        // The decoded preview belongs to this dialog alone and is released when it closes.
+        dialog.Closed += (_, __) => preview?.Dispose();
         actions.Children.Add(closeButton);
         root.Children.Add(actions);
 

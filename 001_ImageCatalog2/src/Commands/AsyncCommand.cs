@@ -56,8 +56,8 @@ namespace ImageCatalog_2.Commands
         }
         
         /// <summary>
-        /// async void: an exception from the delegate is not caught, so _isExecuting stays true and
-        /// the command remains disabled.
+        /// async void: an exception from the delegate is caught and written to the error output,
+        /// since no caller can observe it, and the command is enabled again after any outcome.
         /// </summary>
         public async void Execute(object param)
         {
@@ -71,7 +71,14 @@ namespace ImageCatalog_2.Commands
                 CanExecuteChanged(this, EventArgs.Empty);
             }
 
-            await _executeAsync();
+            try
+            {
+                await _executeAsync();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+            }
 
             if (_preventConcurrentExecution)
             {

@@ -209,6 +209,10 @@ public class AiExtractionService : IAiExtractionService
                     }, token))
                     .ToArray();
 
+                // Once every worker has failed, e.g. none could load its engine, fileChannel is
+                // closed with the error, so a producer waiting for room stops instead of hanging.
+                _ = Task.WhenAll(workerTasks).ContinueWith(t => fileChannel.Writer.TryComplete(t.Exception?.InnerException), TaskContinuationOptions.OnlyOnFaulted);
+
                 foreach (var file in imageFiles)
                 {
                     await fileChannel.Writer.WriteAsync(file, token).ConfigureAwait(false);
