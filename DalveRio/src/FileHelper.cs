@@ -36,11 +36,9 @@ namespace DalveRio
             Stack<KeyValuePair<DirectoryInfo,DirectoryInfo>> stack = new();
             stack.Push(new KeyValuePair<DirectoryInfo, DirectoryInfo>(root, destRoot));
 
-            KeyValuePair<DirectoryInfo, DirectoryInfo> item;
             while (stack.Count > 0)
             {
-                item = stack.Pop();
-                var (dir, dest) = item;
+                var (dir, dest) = stack.Pop();
                 
                 try
                 {
@@ -65,9 +63,9 @@ namespace DalveRio
                 }
                 catch (Exception) { /* errore generico */ }
             }
-            List<FileData> asd = [];
-            asd.AddRange(files.Select(p => new FileData(p.Key, p.Value)));
-            return asd;
+            List<FileData> result = [];
+            result.AddRange(files.Select(p => new FileData(p.Key, p.Value)));
+            return result;
         }
 
         
@@ -103,24 +101,24 @@ namespace DalveRio
             string newDirName;
             // Used only if no file opens a new folder, which cannot happen once at least one file
             // is listed.
-            DirectoryInfo newDeskDir = new(Path.Combine(dirDest.FullName));
+            DirectoryInfo newDestDir = new(Path.Combine(dirDest.FullName));
 
 
-            string[] a;
+            string[] patterns;
             // A null filter means every file; patterns are split on ';' or ',' and trimmed.
             if (filter == null) { filter = "*"; }
 
-            a = filter.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
+            patterns = filter.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
             
 
             List<FileInfo> lst;
             lst = [];
 
-            foreach (string b in a)
+            foreach (string pattern in patterns)
             {
                 try
                 {
-                    lst.AddRange(dir.GetFiles(b));
+                    lst.AddRange(dir.GetFiles(pattern));
                 }
                 catch
                 {
@@ -151,15 +149,15 @@ namespace DalveRio
                     // longer names stay as they are.
                     newDirName = newDirName.PadLeft(options.CounterSize, '0');
 
-                    newDeskDir = new DirectoryInfo(Path.Combine(dirDest.FullName, options.Suffix + newDirName));
+                    newDestDir = new DirectoryInfo(Path.Combine(dirDest.FullName, options.Suffix + newDirName));
                 }
                 // Folders are created while listing, so they exist even if processing is later
                 // cancelled.
-                if (!newDeskDir.Exists)
+                if (!newDestDir.Exists)
                 {
-                    newDeskDir.Create();
+                    newDestDir.Create();
                 }
-                retVal.TryAdd(file, newDeskDir);
+                retVal.TryAdd(file, newDestDir);
             }
             return retVal;
         }
