@@ -248,22 +248,22 @@ public class ImageCreatorImageSharp : IImageCreator
             float estTextHeight = finalFont.Size * lines.Length * lineSpacingFactor;
 
             // Alignment/horizontal placement
-            float xCenterOfImg;
+            float xCenterOfText;
             var alignment = (_picSettings.Allineamento ?? string.Empty).ToUpperInvariant();
             switch (alignment)
             {
                 case "SINISTRA":
                     // The text centre moves right from the margin but never past the image middle.
                     // Width 1000, margin 20, text 300 gives centre 170.
-                    xCenterOfImg = Math.Min(_picSettings.Margine + estTextWidth / 2, working.Width / 2f);
+                    xCenterOfText = Math.Min(_picSettings.Margine + estTextWidth / 2, working.Width / 2f);
                     break;
                 case "DESTRA":
                     // Mirror of SINISTRA. The centre stays at or right of the middle, e.g. 1000 -
                     // 20 - 150 = 830.
-                    xCenterOfImg = Math.Max(working.Width - _picSettings.Margine - estTextWidth / 2, working.Width / 2f);
+                    xCenterOfText = Math.Max(working.Width - _picSettings.Margine - estTextWidth / 2, working.Width / 2f);
                     break;
                 default:
-                    xCenterOfImg = working.Width / 2f;
+                    xCenterOfText = working.Width / 2f;
                     break;
             }
 
@@ -286,7 +286,7 @@ public class ImageCreatorImageSharp : IImageCreator
 
             // Ensure text fits: compute drawn width for top-left x (consistent with GDI logic)
             float drawnWidth = estTextWidth;
-            float xPos = xCenterOfImg - drawnWidth / 2f;
+            float xPos = xCenterOfText - drawnWidth / 2f;
             // If text is wider than image, shrink and recalc (border cases)
             if (drawnWidth > working.Width)
             {
@@ -326,7 +326,7 @@ public class ImageCreatorImageSharp : IImageCreator
                         lineWidth = working.Width * 0.95f;
                     }
 
-                    float lineX = xCenterOfImg - lineWidth / 2f;
+                    float lineX = xCenterOfText - lineWidth / 2f;
                     // Each line is centred on its own estimated width, then clamped to stay inside
                     // the image.
                     lineX = Math.Max(0, Math.Min(lineX, working.Width - lineWidth));
@@ -362,25 +362,24 @@ public class ImageCreatorImageSharp : IImageCreator
                 using var loadedLogo = logoImg;
 
                 // Size parameters
-                int logoWidthMax = _picSettings.LogoAltezza;
-                int logoHeightMax = _picSettings.LogoLarghezza;
-                int useWidth = logoHeightMax;
-                int useHeight = logoWidthMax;
+                int logoHeightMax = _picSettings.LogoAltezza;
+                int logoWidthMax = _picSettings.LogoLarghezza;
+                int useWidth = logoWidthMax;
+                int useHeight = logoHeightMax;
 
                 if (isThumbnail)
                 {
                     // Ridimensiona logo proporzionalmente alla miniatura
-                    useWidth = Math.Max(1, Math.Min(logoHeightMax, (int)(working.Width * 0.3)));
-                    useHeight = Math.Max(1, Math.Min(logoWidthMax, (int)(working.Height * 0.3)));
+                    useWidth = Math.Max(1, Math.Min(logoWidthMax, (int)(working.Width * 0.3)));
+                    useHeight = Math.Max(1, Math.Min(logoHeightMax, (int)(working.Height * 0.3)));
                 }
 
-                var widthRatio = CalculateThumbnailSize(logoImg.Width, logoImg.Height, useWidth, "Larghezza");
-                var heightRatio = CalculateThumbnailSize(logoImg.Width, logoImg.Height, useHeight, "Altezza");
+                var widthFit = CalculateThumbnailSize(logoImg.Width, logoImg.Height, useWidth, "Larghezza");
+                var heightFit = CalculateThumbnailSize(logoImg.Width, logoImg.Height, useHeight, "Altezza");
                 // Takes the fit with the smaller width so both limits hold. For example, a 400x200
                 // logo with limits 100/100 gives a width fit of 100x50 and a height fit of
                 // 200x100, so 100x50 is chosen.
-                var chosenSize = (widthRatio.Width <= heightRatio.Width) ? widthRatio : heightRatio;
-                var nuovaSize = chosenSize;
+                var nuovaSize = (widthFit.Width <= heightFit.Width) ? widthFit : heightFit;
                 // Caps each side so the logo is never enlarged beyond its source size.
                 if (nuovaSize.Width > logoImg.Width) nuovaSize.Width = logoImg.Width;
                 if (nuovaSize.Height > logoImg.Height) nuovaSize.Height = logoImg.Height;
@@ -440,12 +439,12 @@ public class ImageCreatorImageSharp : IImageCreator
                 }
 
                 // Apply logo transparency (global opacity)
-                float transparency = 1f;
+                float opacity = 1f;
                 if (int.TryParse(_picSettings.LogoTrasparenza, out var tr))
                 {
                     // LogoTrasparenza is used directly as opacity: 70 gives 0.7. Text that is not
                     // a number leaves the logo fully opaque.
-                    transparency = Math.Clamp(tr / 100f, 0f, 1f);
+                    opacity = Math.Clamp(tr / 100f, 0f, 1f);
                 }
 
                 // Resize logo
@@ -500,7 +499,7 @@ public class ImageCreatorImageSharp : IImageCreator
                 xPosOfWm = Math.Max(0, Math.Min(xPosOfWm, working.Width - nuovaSize.Width));
                 yPosOfWm = Math.Max(0, Math.Min(yPosOfWm, working.Height - nuovaSize.Height));
 
-                working.Mutate(ctx => ctx.DrawImage(logoImg, new Point(xPosOfWm, yPosOfWm), (float)transparency));
+                working.Mutate(ctx => ctx.DrawImage(logoImg, new Point(xPosOfWm, yPosOfWm), opacity));
             }
             catch (Exception ex)
             {
