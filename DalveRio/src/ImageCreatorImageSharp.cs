@@ -701,28 +701,28 @@ public class ImageCreatorImageSharp : IImageCreator
         // The comparison ignores case. A type that is neither name scales by the longer side.
         if (string.Equals(tipoSize, "Larghezza", StringComparison.OrdinalIgnoreCase))
         {
-            rateSize = (double)maxPixel / (double)currentwidth;
+            rateSize = (double)maxPixel / currentwidth;
         }
         else if (string.Equals(tipoSize, "Altezza", StringComparison.OrdinalIgnoreCase))
         {
-            rateSize = (double)maxPixel / (double)currentheight;
+            rateSize = (double)maxPixel / currentheight;
         }
         else
         {
             if (currentheight > currentwidth)
             {
-                rateSize = (double)maxPixel / (double)currentheight;
+                rateSize = (double)maxPixel / currentheight;
             }
             else
             {
-                rateSize = (double)maxPixel / (double)currentwidth;
+                rateSize = (double)maxPixel / currentwidth;
             }
         }
 
         // Convert.ToInt32 rounds half to even. A zero source dimension gives an infinite rate, and
         // the conversion then throws OverflowException.
-        var width = Convert.ToInt32((double)currentwidth * rateSize);
-        var height = Convert.ToInt32((double)currentheight * rateSize);
+        var width = Convert.ToInt32(currentwidth * rateSize);
+        var height = Convert.ToInt32(currentheight * rateSize);
         return new Size(width, height);
     }
 
