@@ -106,8 +106,7 @@ namespace DalveRio
                 }
                 else
                 {
-                    IEnumerable<List<FileData>> data = [dataToProcess];
-                    chunks = data;
+                    chunks = [dataToProcess];
                 }
                 foreach (var chunk in chunks)
                 {
@@ -154,7 +153,7 @@ namespace DalveRio
             var destDir = options.DestinationPath;
             var suffix = options.SuffissoCartelle;
             var filesPerDir = options.FilePerCartella;
-            var blockName = options.NumerazioneType;
+            var numerationType = options.NumerazioneType;
             var counterSize = options.CifreContatore;
 
             if (options.AggiornaSottodirectory && options.CreaSottocartelle)
@@ -168,7 +167,7 @@ namespace DalveRio
                                                        FilesPerFolder = filesPerDir,
                                                        Suffix = suffix,
                                                        CounterSize = counterSize,
-                                                       NumerationType = blockName
+                                                       NumerationType = numerationType
                                                    });
 
 
