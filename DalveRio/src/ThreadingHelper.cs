@@ -39,7 +39,7 @@ namespace DalveRio
                 // now start running each one of the tasks
                 foreach (var task in tasks)
                 {
-                    // Throttle so we have a max of maximumToRunInParallel tasks running at once; a
+                    // Throttle so we have a max of maxTasksToRunInParallel tasks running at once; a
                     // timeout starts no more tasks.
                     if (!throttler.Wait(timeoutInMilliseconds, cancellationToken))
                     {

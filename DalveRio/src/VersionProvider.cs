@@ -28,14 +28,13 @@ namespace DalveRio
                 var path = asm.Location;
                 if (!string.IsNullOrWhiteSpace(path))
                 {
-                    var fileInfo = FileVersionInfo.GetVersionInfo(path);
-                    if (!string.IsNullOrWhiteSpace(fileInfo.ProductVersion))
-                        return fileInfo.ProductVersion;
+                    var versionInfo = FileVersionInfo.GetVersionInfo(path);
+                    if (!string.IsNullOrWhiteSpace(versionInfo.ProductVersion))
+                        return versionInfo.ProductVersion;
                 }
             }
             catch { }
-            var name = asm.GetName();
-            var v = name.Version;
+            var v = asm.GetName().Version;
             if (v != null)
             {
                 var parts = new List<int> { v.Major, v.Minor };
