@@ -124,7 +124,7 @@ public sealed class RaceUploadCommunicationClient(HttpClient httpClient, IOption
     /// </summary>
     private Task<RawEndpointResponse> SendFieldsAsync(HttpMethod method, string path, IReadOnlyDictionary<string, string>? fields, CancellationToken cancellationToken)
     {
-        var pairs = (fields ?? new Dictionary<string, string>()).Select(f => (f.Key, (string?)f.Value)).ToArray();
+        var pairs = (fields ?? new Dictionary<string, string>()).Select(f => (f.Key, f.Value)).ToArray();
         return method == HttpMethod.Get || method == HttpMethod.Head
             ? SendRawAsync(method, pairs.Length == 0 ? path : path + Query(pairs), null, cancellationToken)
             : SendRawAsync(method, path, () => Form(pairs), cancellationToken);
