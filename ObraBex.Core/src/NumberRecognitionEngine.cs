@@ -404,9 +404,9 @@ namespace ObraBex.Core
         }
 
         // Batch sincrono per retrocompatibilità (non consigliato per UI reattiva)
-        public IEnumerable<ImageResult> ProcessDirectory(string directoryPath, bool skipTextNegative = false)
+        public IEnumerable<ImageResult> ProcessDirectory(string directoryPath, bool skipThumbnails = false)
         {
-            return ProcessDirectoryAsync(directoryPath, skipTextNegative).GetAwaiter().GetResult();
+            return ProcessDirectoryAsync(directoryPath, skipThumbnails).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -417,7 +417,7 @@ namespace ObraBex.Core
         /// </summary>
         public async Task<IEnumerable<ImageResult>> ProcessFilesAsync(
             IEnumerable<string> filePaths,
-            bool skipTextNegative = false,
+            bool skipThumbnails = false,
             int? maxDegreeOfParallelism = null,
             IProgress<ProcessingStats>? progress = null,
             IProgress<ImageResult>? resultProgress = null,
@@ -442,13 +442,13 @@ namespace ObraBex.Core
             // images on one OpenCV GPU context instead of paying fixed GPU overhead per image.
             if (_cfg.UseGpu)
             {
-                return await ProcessFilesGpuBatchedAsync(files, skipTextNegative, dop, progress, resultProgress, cancellationToken).ConfigureAwait(false);
+                return await ProcessFilesGpuBatchedAsync(files, skipThumbnails, dop, progress, resultProgress, cancellationToken).ConfigureAwait(false);
             }
 
-            var bag = new ConcurrentBag<ImageResult>();
+            var results = new ConcurrentBag<ImageResult>();
             // Skipped "tn_" files are left out of the total, as on the GPU path, so progress
             // reaches it.
-            var total = skipTextNegative
+            var total = skipThumbnails
                 ? files.Count(f => !Path.GetFileName(f).StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
                 : files.Length;
             var processed = 0;
@@ -484,7 +484,7 @@ namespace ObraBex.Core
                         var name = Path.GetFileName(f);
                         // Files whose names start with "tn_" return before the try, so they add no
                         // result row and no progress report; the total leaves them out.
-                        if (skipTextNegative && name.StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
+                        if (skipThumbnails && name.StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
                         {
                             return;
                         }
@@ -492,10 +492,10 @@ namespace ObraBex.Core
                         try
                         {
                             // Use thread-local nets
-                            var localLocal = threadLocalNets.Value;
+                            var nets = threadLocalNets.Value;
                             using var image = Cv2.ImRead(f, ImreadModes.Color);
                             // Detection and recognition; use per-thread net instances
-                            var regions = DetectTextRegions(localLocal.detection, image).ToArray();
+                            var regions = DetectTextRegions(nets.detection, image).ToArray();
                             var texts = new List<string>();
                             foreach (var r in regions)
                             {
@@ -507,7 +507,7 @@ namespace ObraBex.Core
 
                                 using var crop = new Mat(image, box);
                                 string regionContext = $"{name}_{r.BoundingBox.X}_{r.BoundingBox.Y}_{r.BoundingBox.Width}x{r.BoundingBox.Height}";
-                                var txt = RecognizeDigits(crop, localLocal.recognition, regionContext);
+                                var txt = RecognizeDigits(crop, nets.recognition, regionContext);
                                 // An empty reading on the thread's own net is retried once on a
                                 // freshly loaded recognition net. A failure there leaves the text
                                 // empty.
@@ -539,34 +539,34 @@ namespace ObraBex.Core
                                 try
                                 {
                                     // Use the main guarded nets to detect regions quickly (again)
-                                    DetectedRegion[] regions2;
+                                    DetectedRegion[] retryRegions;
                                     lock (_detectionLock)
                                     {
-                                        regions2 = DetectTextRegions(image).ToArray();
+                                        retryRegions = DetectTextRegions(image).ToArray();
                                     }
 
-                                    var texts2 = new List<string>();
-                                    foreach (var r2 in regions2)
+                                    var retryTexts = new List<string>();
+                                    foreach (var retryRegion in retryRegions)
                                     {
-                                        var box2 = ClampRect(r2.BoundingBox, image.Width, image.Height);
-                                        if (box2.Width <= 0 || box2.Height <= 0)
+                                        var retryBox = ClampRect(retryRegion.BoundingBox, image.Width, image.Height);
+                                        if (retryBox.Width <= 0 || retryBox.Height <= 0)
                                         {
                                             continue;
                                         }
 
-                                        using var crop2 = new Mat(image, box2);
-                                        string regionContext2 = $"{name}_{r2.BoundingBox.X}_{r2.BoundingBox.Y}_{r2.BoundingBox.Width}x{r2.BoundingBox.Height}";
-                                        string txt2;
+                                        using var retryCrop = new Mat(image, retryBox);
+                                        string retryRegionContext = $"{name}_{retryRegion.BoundingBox.X}_{retryRegion.BoundingBox.Y}_{retryRegion.BoundingBox.Width}x{retryRegion.BoundingBox.Height}";
+                                        string retryText;
                                         lock (_recognitionLock)
                                         {
-                                            txt2 = RecognizeDigits(crop2, regionContext2);
+                                            retryText = RecognizeDigits(retryCrop, retryRegionContext);
                                         }
-                                        if (!string.IsNullOrEmpty(txt2)) texts2.Add(txt2);
+                                        if (!string.IsNullOrEmpty(retryText)) retryTexts.Add(retryText);
                                     }
 
-                                    if (texts2.Count > 0)
+                                    if (retryTexts.Count > 0)
                                     {
-                                        texts = texts2;
+                                        texts = retryTexts;
                                     }
                                 }
                                 catch
@@ -579,14 +579,14 @@ namespace ObraBex.Core
                             {
                                 _logger?.LogInformation("[{file}] Result: {text}", result.FileName, result.Text);
                             }
-                            bag.Add(result);
+                            results.Add(result);
 
                             resultProgress?.Report(result);
                         }
                         catch (Exception ex)
                         {
                             _logger?.LogError(ex, "Error processing image {file}", name);
-                            bag.Add(new ImageResult(name, string.Empty, f));
+                            results.Add(new ImageResult(name, string.Empty, f));
                         }
                         finally
                         {
@@ -618,7 +618,7 @@ namespace ObraBex.Core
 
             threadLocalNets.Dispose();
 
-            return bag.OrderBy(b => b.FileName).ToList();
+            return results.OrderBy(r => r.FileName).ToList();
         }
 
         /// <summary>
@@ -630,22 +630,22 @@ namespace ObraBex.Core
         /// </summary>
         private async Task<IEnumerable<ImageResult>> ProcessFilesGpuBatchedAsync(
             string[] files,
-            bool skipTextNegative,
-            int batchSize,
+            bool skipThumbnails,
+            int targetInFlightImages,
             IProgress<ProcessingStats>? progress,
             IProgress<ImageResult>? resultProgress,
             CancellationToken cancellationToken)
         {
             // Keep output order independent from pipeline timing: UI expects one OCR row per input row.
             var filesToProcess = files
-                .Where(f => !skipTextNegative || !Path.GetFileName(f).StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
+                .Where(f => !skipThumbnails || !Path.GetFileName(f).StartsWith("tn_", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
             var results = new ConcurrentBag<ImageResult>();
             var total = filesToProcess.Length;
             var processed = 0;
             var sw = Stopwatch.StartNew();
-            var pipeline = ResolveGpuPipelineSettings(batchSize);
+            var pipeline = ResolveGpuPipelineSettings(targetInFlightImages);
             // Recognition batches hold four times the image batch, never fewer than one image
             // batch and never more than 128. With image batches capped at 16, this stays at or
             // below 64; for example, an image batch of 6 gives 24 crops per forward.
@@ -1179,7 +1179,7 @@ namespace ObraBex.Core
         /// </summary>
         public async Task<IEnumerable<ImageResult>> ProcessDirectoryAsync(
             string directoryPath,
-            bool skipTextNegative = false,
+            bool skipThumbnails = false,
             bool recursive = false,
             IProgress<ProcessingStats>? progress = null,
             IProgress<ImageResult>? resultProgress = null,
@@ -1195,7 +1195,7 @@ namespace ObraBex.Core
                 .Where(f => f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
-            return await ProcessFilesAsync(files, skipTextNegative, progress: progress, resultProgress: resultProgress, cancellationToken: cancellationToken).ConfigureAwait(false);
+            return await ProcessFilesAsync(files, skipThumbnails, progress: progress, resultProgress: resultProgress, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
     }
 }
