@@ -350,8 +350,7 @@ namespace ObraBex.Core
                         {
                             try
                             {
-                                var mat = _detectionNet.Forward(name);
-                                outs.Add(mat);
+                                outs.Add(_detectionNet.Forward(name));
                             }
                             catch
                             {
