@@ -14,8 +14,8 @@ using ImageCatalog_2.Services;
 namespace ImageCatalog_2.AvaloniaViews;
 
 /// <summary>
-/// The parts of FaceAiTabView that PopulateLayout (FaceAiTabView.axaml.g.cs) builds on: the layout
-/// has no .axaml, so InitializeComponent builds it in code.
+/// The parts of FaceAiTabView that PopulateLayout (FaceAiTabView.PopulateLayout.cs) builds on:
+/// the layout has no .axaml, so InitializeComponent builds it in code.
 /// </summary>
 public partial class FaceAiTabView
 {
