@@ -65,19 +65,19 @@ public partial class FaceAiTabView
             => throw new NotSupportedException();
     }
 
-    private static class XamlClosure_2
+    private static class LayoutTemplates
     {
         /// <summary>
         /// Stateless, so the view's resource and every gallery card share it.
         /// </summary>
         private static readonly FilePathToBitmapConverter BitmapConverter = new();
 
-        public static object Build_1(IServiceProvider serviceProvider) => BitmapConverter;
+        public static object GetBitmapConverter(IServiceProvider serviceProvider) => BitmapConverter;
 
         /// <summary>
         /// The result grid's "Candidati" cell.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider) => new TextBlock
+        public static Control BuildCandidateCountCell(IServiceProvider serviceProvider) => new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("CandidateCount"),
             VerticalAlignment = VerticalAlignment.Center,
@@ -87,12 +87,12 @@ public partial class FaceAiTabView
         /// <summary>
         /// The gallery's panel.
         /// </summary>
-        public static object Build_3(IServiceProvider serviceProvider) => new WrapPanel();
+        public static Panel BuildGalleryPanel(IServiceProvider serviceProvider) => new WrapPanel();
 
         /// <summary>
         /// A gallery card: its click opens the preview of the result it carries in Tag.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildGalleryCard(IServiceProvider serviceProvider)
         {
             var card = new StackPanel { Width = 184, Spacing = 2 };
             card.Children.Add(new Image

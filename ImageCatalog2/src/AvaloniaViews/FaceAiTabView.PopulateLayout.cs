@@ -24,7 +24,7 @@ namespace ImageCatalog_2.AvaloniaViews
         {
             var nameScope = new NameScope();
 
-            view.Resources.Add("FilePathToBitmapConverter", XamlClosure_2.Build_1(serviceProvider));
+            view.Resources.Add("FilePathToBitmapConverter", LayoutTemplates.GetBitmapConverter(serviceProvider));
 
             // ---------- Encoder / Esecuzione ----------
             var encoderRunPanel = new StackPanel { Margin = new Thickness(4), Spacing = 6 };
@@ -450,7 +450,7 @@ namespace ImageCatalog_2.AvaloniaViews
             {
                 Header = "Candidati",
                 Width = DataGridLength.Auto,
-                CellTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_2.Build_2(serviceProvider))
+                CellTemplate = new FuncDataTemplate<object>((_, _) => LayoutTemplates.BuildCandidateCountCell(serviceProvider))
             });
             resultsGrid.Columns.Add(new DataGridTextColumn
             {
@@ -464,8 +464,8 @@ namespace ImageCatalog_2.AvaloniaViews
             matcherPanel.Children.Add(new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("FaceMatcherResults"),
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_2.Build_3(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_2.Build_4(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel>(() => LayoutTemplates.BuildGalleryPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => LayoutTemplates.BuildGalleryCard(serviceProvider))
             });
 
             // ---------- Tabs ----------
