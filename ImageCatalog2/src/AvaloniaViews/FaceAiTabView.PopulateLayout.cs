@@ -140,7 +140,7 @@ namespace ImageCatalog_2.AvaloniaViews
             {
                 [!Button.CommandProperty] = new Binding("StopFaceEncoderCommand"),
                 Width = 120,
-                Content = IconContent((PackIconMaterialKind)1376, 0xFFC62828, "Stop")
+                Content = IconContent(PackIconMaterialKind.Stop, 0xFFC62828, "Stop")
             });
             encoderCommandPanel.Children.Add(new TextBlock
             {
@@ -173,7 +173,7 @@ namespace ImageCatalog_2.AvaloniaViews
                 [Grid.ColumnProperty] = 2,
                 [!Button.CommandProperty] = new Binding("UploadFaceEncoderOutputCommand"),
                 Width = 120,
-                Content = IconContent((PackIconMaterialKind)1958, 0xFF1565C0, "Upload")
+                Content = IconContent(PackIconMaterialKind.Upload, 0xFF1565C0, "Upload")
             });
             encoderRunPanel.Children.Add(uploadGrid);
 
@@ -403,7 +403,7 @@ namespace ImageCatalog_2.AvaloniaViews
             {
                 [!Button.CommandProperty] = new Binding("StopFaceMatcherCommand"),
                 Width = 120,
-                Content = IconContent((PackIconMaterialKind)1376, 0xFFC62828, "Stop")
+                Content = IconContent(PackIconMaterialKind.Stop, 0xFFC62828, "Stop")
             });
             matcherCommandPanel.Children.Add(new TextBlock
             {
@@ -517,7 +517,7 @@ namespace ImageCatalog_2.AvaloniaViews
                 };
                 panel.Children.Add(new PackIconMaterial
                 {
-                    Kind = (PackIconMaterialKind)5315,
+                    Kind = PackIconMaterialKind.Play,
                     Width = 16,
                     Height = 16,
                     Foreground = new ImmutableSolidColorBrush(0xFF2E7D32)
