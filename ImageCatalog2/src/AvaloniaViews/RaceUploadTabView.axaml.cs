@@ -432,9 +432,9 @@ public partial class RaceUploadTabView : UserControl
             "id=\\\"id_gara\\\"[^>]*value=\\\"(?<id>\\d+)\\\"",
             RegexOptions.IgnoreCase);
 
-        if (hiddenMatch.Success && long.TryParse(hiddenMatch.Groups["id"].Value, out var id1))
+        if (hiddenMatch.Success && long.TryParse(hiddenMatch.Groups["id"].Value, out var hiddenId))
         {
-            return id1;
+            return hiddenId;
         }
 
         var fallbackMatch = Regex.Match(
@@ -442,8 +442,8 @@ public partial class RaceUploadTabView : UserControl
             @"Descrizione \(id: (?<id>\d+)\)",
             RegexOptions.IgnoreCase);
 
-        return fallbackMatch.Success && long.TryParse(fallbackMatch.Groups["id"].Value, out var id2)
-            ? id2
+        return fallbackMatch.Success && long.TryParse(fallbackMatch.Groups["id"].Value, out var fallbackId)
+            ? fallbackId
             : 0;
     }
 }
