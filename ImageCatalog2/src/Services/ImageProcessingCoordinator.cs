@@ -54,10 +54,10 @@ public class ImageProcessingCoordinator : IImageProcessingCoordinator
 					recentDiffs.Enqueue(recentDiff);
 					if (recentDiffs.Count > 5) recentDiffs.Dequeue();
 				}
-				double averageAtomic;
+				double recentAverageFps;
 				lock (recentDiffs)
 				{
-					averageAtomic = recentDiffs.Count == 0 ? 0d : recentDiffs.Average();
+					recentAverageFps = recentDiffs.Count == 0 ? 0d : recentDiffs.Average();
 				}
 
 				double averageFps = 0d;
@@ -71,7 +71,7 @@ public class ImageProcessingCoordinator : IImageProcessingCoordinator
 				}
 
 				// Per-second rate times sixty; for example a 2.5 f/s average gives 150 f/m.
-				var instantFpm = averageAtomic * 60.0;
+				var instantFpm = recentAverageFps * 60.0;
 				var elapsed = speedWatch.Elapsed;
 				// Hours come from TotalHours so runs over a day keep counting, such as 26h instead
 				// of 2h.
@@ -80,7 +80,7 @@ public class ImageProcessingCoordinator : IImageProcessingCoordinator
 				var elapsedSecondsPart = elapsed.Seconds;
 				var elapsedString = $"{elapsedHours}h {elapsedMinutes}m {elapsedSecondsPart}s";
 
-				var speedText = $"{averageAtomic:0.00} f/s (media: {averageFps:0.00} f/s) - {elapsedString}{Environment.NewLine}media: {instantFpm:0.00} f/m";
+				var speedText = $"{recentAverageFps:0.00} f/s (media: {averageFps:0.00} f/s) - {elapsedString}{Environment.NewLine}media: {instantFpm:0.00} f/m";
 				onSpeedUpdated(speedText);
 			}
 			catch (Exception ex)
