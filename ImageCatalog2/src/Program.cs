@@ -175,15 +175,12 @@ namespace ImageCatalog_2
             // Falls back to "App" so the line shape stays the same when the category is missing.
             var category = logEntry.Category ?? "App";
 
-            var output = $"{timestamp} [{level}] {category}: {message}";
-
-            textWriter.WriteLine(output);
+            textWriter.WriteLine($"{timestamp} [{level}] {category}: {message}");
             // The full exception text, including the stack trace, goes on lines after the message
             // line.
             if (logEntry.Exception != null)
             {
-                var ex = logEntry.Exception.ToString();
-                textWriter.WriteLine(ex);
+                textWriter.WriteLine(logEntry.Exception.ToString());
             }
 
         }
