@@ -6,7 +6,6 @@ using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using System.Linq;
-using Avalonia.Controls;
 using Avalonia.Data;
 using ImageCatalog_2.AvaloniaViews;
 
