@@ -34,7 +34,7 @@ namespace ImageCatalog_2
     {
         #region Constructor
         #region Campi privati
-        private readonly ITestService _service;
+        private readonly ITestService _testService;
         private readonly ILogger<DataModel> _logger;
         private readonly ISettingsService _settingsService;
         private readonly ImageCreationService _imageCreationService;
@@ -170,7 +170,7 @@ namespace ImageCatalog_2
             IVersionProvider? versionProvider = null,
             PickerPreferenceService? pickerPreferenceService = null)
         {
-            _service = testService;
+            _testService = testService;
             _logger = logger;
             _settingsService = settingsService;
             _imageCreationService = imageCreationService;
