@@ -3697,8 +3697,7 @@ namespace ImageCatalog_2
                 return 0.5;
             }
 
-            var clamped = Math.Clamp(Math.Round(value, 2), 0.35, 0.75);
-            return clamped;
+            return Math.Clamp(Math.Round(value, 2), 0.35, 0.75);
         }
 
         private static int NormalizeNumberAiWorkloadLevel(int value)
@@ -3989,9 +3988,8 @@ namespace ImageCatalog_2
                     debugSegments.Add($"score: {score.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}");
                 }
 
-                var rawRow = line;
                 var debugSummary = string.Join(" | ", debugSegments);
-                parsedRows.Add(new ParsedFaceMatcherRow(photoId, score, rawRow, debugSummary));
+                parsedRows.Add(new ParsedFaceMatcherRow(photoId, score, line, debugSummary));
             }
 
             return parsedRows;
